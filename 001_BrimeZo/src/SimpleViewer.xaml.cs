@@ -639,6 +639,7 @@ namespace BrimeZo
                     m.cut_high = window.GetHighCutFrequency();
                     m.color = window.GetColor(k);
                     m.isEnvelope = buttonEnvelope.IsChecked.Value;
+                    m.envelopeDirty = true;
                     k++;
                 }
 
@@ -2702,7 +2703,7 @@ namespace BrimeZo
 
 			if (deviceType == "AIRMAX")
 			{
-				myEDFSignal es = GetEDFSignal("a_Mic");
+				myEDFSignal es = GetEDFSignal("a_Noise");
 				int pos1 = (int)(((epochn - 1) * epochsize) * es.sps);
 				int pos2 = (int)(pos1 + epochsize * es.sps - 1);
 

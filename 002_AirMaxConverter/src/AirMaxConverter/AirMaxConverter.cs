@@ -555,7 +555,7 @@ static class AirMaxConverter
         int irHpRange  = (int)(irMax  * 1.1);
         int redHpRange = (int)(redMax * 1.1);
         List<int> pmin = new() { -2048,-2048, -irHpRange, -redHpRange, -32768, -32768, -32768,     0, 0,  0, -32768, 0, -32768 };
-        List<int> pmax = new() {  2048, 2048,  irHpRange,  redHpRange,  32767,  32767,  32767, 32768, 5, 50,  32767, 255, 32767 };
+        List<int> pmax = new() {  2048, 2048,  irHpRange,  redHpRange,  32767,  32767,  32767,    10, 5, 50,  32767, 255, 32767 };
         List<int> dmin = new(), dmax = new();
         for (int i = 0; i < 13; i++) { dmin.Add(-32768); dmax.Add(32767); }
         if (spo2Full != null) { labels.Add("SpO2"); fs.Add(100); pmin.Add(-1); pmax.Add(110); dmin.Add(-32768); dmax.Add(32767); }
@@ -906,7 +906,7 @@ static class AirMaxConverter
                     disconnectionsNum++;
                 }
                 var parts = line.Split(' ');
-                if (parts.Length >= 3 &&
+                if (line.StartsWith("INTERPOLATED_COUNT_WITH_MILLISECONDS") && parts.Length >= 3 &&
                     int.TryParse(parts[1], out int lineArgument1) &&
                     int.TryParse(parts[2], out int lineArgument2))
                 {
@@ -1078,6 +1078,10 @@ static class AirMaxConverter
             if (ppg.RedNoDrift != null) ppg.RedNoDrift = applySync(ppg.RedNoDrift, 50);
             if (ppg.ppgXCorr != null) ppg.ppgXCorr = applySync(ppg.ppgXCorr, 50);
             if (ppg.ConfidenceShape != null) ppg.ConfidenceShape = applySync(ppg.ConfidenceShape, 50);
+            if (ppg.ConfidenceTime != null) ppg.ConfidenceTime = applySync(ppg.ConfidenceTime, 50);
+            if (ppg.ConfidenceMean != null) ppg.ConfidenceMean = applySync(ppg.ConfidenceMean, 50);
+            if (ppg.ConfidenceNeighbors != null) ppg.ConfidenceNeighbors = applySync(ppg.ConfidenceNeighbors, 50);
+            if (ppg.ConfidenceMag != null) ppg.ConfidenceMag = applySync(ppg.ConfidenceMag, 50);
             // Shift beat times by the sync offset.
             if (ppg.SecondsRaw != null)
             {
