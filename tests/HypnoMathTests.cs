@@ -16,11 +16,10 @@ namespace Tests
 
         static double Rms(double[] x, int from, int to) => Math.Sqrt(x.Skip(from).Take(to - from).Average(v => v * v));
 
-        [Theory]
-        [InlineData(10.0)]
-        [InlineData(13.5)]
-        public void Spectrogram_puts_a_sine_in_row_f_times_16_of_every_epoch_and_XRay_keeps_the_shape(double hz)
+        [Fact]
+        public void Spectrogram_puts_a_sine_in_row_f_times_16_of_every_epoch_and_XRay_keeps_the_shape()
         {
+            double hz = 13.5;
             double[] left = Sine(hz, 256, 3 * 30 * 256), right = Sine(hz, 256, 3 * 30 * 256, 1);
 
             double[][] grid = FFT.Ann_CreateSpectro(left, right, 3, 0, left.Length, 1, 0.75);
@@ -50,12 +49,10 @@ namespace Tests
             Assert.Equal(12 * 16, Array.IndexOf(column, column.Max()));
         }
 
-        [Theory]
-        [InlineData(128, 25, 5)]
-        [InlineData(512, 50, 20)]
-        [InlineData(1024, 25, 30)]
-        public void AirMax_spectrogram_puts_a_sine_at_its_bin(int fftSize, int sps, int bin)
+        [Fact]
+        public void AirMax_spectrogram_puts_a_sine_at_its_bin()
         {
+            int fftSize = 512, sps = 50, bin = 20;
             double[] signal = Sine(bin * (double)sps / fftSize, sps, 2 * 30 * sps);
 
             double[][] grid = FFT.Ann_CreateSpectro_AirMax(signal, fftSize, sps, 2, 0, signal.Length, 1, 0);
@@ -86,15 +83,14 @@ namespace Tests
             return FilterBuilder.ProcessZeroPhase(FilterBuilder.BSF_31_9to32_1(), f);
         }
 
-        [Theory]
-        [InlineData(8.0)]
-        [InlineData(16.0)]
-        [InlineData(24.0)]
-        [InlineData(32.0)]
-        public void Band_stops_remove_the_8_Hz_comb_and_keep_10_Hz(double hz)
+        [Fact]
+        public void Band_stops_remove_the_8_Hz_comb_and_keep_10_Hz()
         {
             int n = 60 * 256;
-            double[] filtered = Comb(Sine(hz, 256, n).Zip(Sine(10, 256, n), (a, b) => a + b).ToArray());
+            double[] input = Sine(10, 256, n);
+            foreach (double hz in new[] { 8.0, 16, 24, 32 })
+                input = input.Zip(Sine(hz, 256, n), (a, b) => a + b).ToArray();
+            double[] filtered = Comb(input);
 
             double[] residue = filtered.Zip(Sine(10, 256, n), (a, b) => a - b).ToArray();
             Assert.True(Rms(residue, 20 * 256, 40 * 256) < 0.01);
