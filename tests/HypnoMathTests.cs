@@ -152,11 +152,12 @@ namespace Tests
         [Fact]
         public void Head_angle_envelope_gives_one_value_an_epoch()
         {
-            float[] Axis(float first, float second) => Enumerable.Repeat(first, 750).Concat(Enumerable.Repeat(second, 750)).ToArray();
+            float[] Axis(float first, float second, float third) => Enumerable.Repeat(first, 750).Concat(Enumerable.Repeat(second, 750)).Concat(Enumerable.Repeat(third, 750)).ToArray();
 
-            double[] envelope = Misc.GetHeadAngleEnvelope(2, Axis(0, 0), Axis(0, 1000), Axis(1000, 0), "AIRMAX", "SC7A20");
+            // Face up, on the side, face down: within the 0..300 that the callers map onto the line.
+            double[] envelope = Misc.GetHeadAngleEnvelope(3, Axis(0, 0, 0), Axis(0, 1000, 0), Axis(1000, 0, -1000), "AIRMAX", "SC7A20");
 
-            Assert.Equal(new double[] { 180, 270 }, envelope);
+            Assert.Equal(new double[] { 150, 225, 300 }, envelope);
         }
 
         [Fact]

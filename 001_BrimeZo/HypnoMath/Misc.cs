@@ -148,7 +148,8 @@ namespace HypnoMath
         }
 
         /// <summary>One value a 30 s epoch: the first head angle of CalculateHeadAngle of the epoch's mean
-        /// acceleration, plus 180, so 0..360 degrees with face up at 180 (the wrap lies at face down).
+        /// acceleration, its -180..180 degrees mapped onto 0..300, the range the callers draw, with face up
+        /// at 150 (the wrap lies at face down).
         /// Each epoch is dX.Length / epochs samples, whatever the accelerometer's rate.</summary>
         public static double[] GetHeadAngleEnvelope(int epochs, float[] dX, float[] dY, float[] dZ, string device, string accelType)
         {
@@ -157,7 +158,7 @@ namespace HypnoMath
             for (int e = 0; e < epochs; e++)
             {
                 double mean(float[] a) => length == 0 ? 0 : a.Skip(e * length).Take(length).Average(v => (double)v);
-                envelope[e] = CalculateHeadAngle(mean(dX), mean(dY), mean(dZ), device, accelType)[0] + 180;
+                envelope[e] = (CalculateHeadAngle(mean(dX), mean(dY), mean(dZ), device, accelType)[0] + 180) * 300 / 360;
             }
             return envelope;
         }

@@ -1,11 +1,12 @@
 /*
  * The viewer's main window: the menus, the marker colour swatches, the epoch labels SimpleViewer
  * writes, and a tab control with one ClosableTab a recording folder, each holding a SimpleViewer.
- * The menus act on the current tab, the one last activated. The window also answers the apnea
- * detector: Detect puts the apneas of the current recording into a new marker track, Batch writes
- * them as a marker file into every recording folder below a chosen folder, and Optimize display
- * shows the APNEAS preset.
+ * The menus act on the current tab, the one last activated; after a resize a timer has the current
+ * tab's parts fill its new size. The window also answers the apnea detector: Detect puts the
+ * apneas of the current recording into a new marker track, Batch writes them as a marker file into
+ * every recording folder below a chosen folder, and Optimize display shows the APNEAS preset.
  */
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -14,6 +15,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 using HypnoMath;
 using LibEDF_DotNet;
 using Microsoft.Win32;
@@ -29,6 +31,17 @@ namespace BrimeZo
         public MainWindow()
         {
             InitializeComponent();
+
+            // The viewer only notes a size change; its parts follow once the size has settled.
+            DispatcherTimer resizeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+            resizeTimer.Tick += (o, a) =>
+            {
+                if (current == null || !current.SizeWasChanged)
+                    return;
+                current.SizeWasChanged = false;
+                current.SizeChangedCleanup();
+            };
+            resizeTimer.Start();
         }
 
         private void menuOpen_Click(object sender, RoutedEventArgs e)
@@ -63,6 +76,7 @@ namespace BrimeZo
             viewer.acquisitiondatetime = rec.acquisitiondatetime;
             viewer.deviceType = rec.deviceType;
             viewer.total_signal_samples = viewer.GetMainSignal().dSamples.Length;
+            viewer.videoTrack.sps = viewer.GetMainSignal().sps;
             if (viewer.GetEDFSignal("a_T1") != null)
             {
                 if (rec.deviceType == "AIRMAX")
@@ -89,8 +103,17 @@ namespace BrimeZo
         {
             if (current == null)
                 return;
+            UIElement[] shown = current.trackManager.TracksHolder.Children.Cast<UIElement>().ToArray();
             current.trackManager.RemoveAllTracks();
-            current.CreateTracks(preset);
+            // CreateTracks takes the AirMax thermistors of the AIRMAX preset for granted.
+            if (preset != "AIRMAX" || current.GetEDFSignal("a_T1") != null)
+                current.CreateTracks(preset);
+            // A preset whose tracks this recording cannot show leaves the tracks as they were.
+            if (current.trackManager.TracksHolder.Children.Count == 0)
+                foreach (UIElement track in shown)
+                    current.trackManager.TracksHolder.Children.Add(track);
+            // Brings the marker tracks and the video up to the preset's span.
+            current.SetXpos(current.secx);
         }
 
         private void menuPreset_Click(object sender, RoutedEventArgs e)

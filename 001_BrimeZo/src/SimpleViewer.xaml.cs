@@ -1427,6 +1427,7 @@ namespace BrimeZo
 				colorScale.GradientStops.Add(new GradientStop(Color.FromArgb(255, 220, 90, 100), spectro_gradient_point + 0.05));
 				colorScale.GradientStops.Add(new GradientStop(Color.FromArgb(255, 255, 190, 40), spectro_gradient_point + 0.15));
 				colorScale.GradientStops.Add(new GradientStop(Color.FromArgb(255, 255, 240, 150), spectro_gradient_point + 0.35));
+				colorScale.GradientStops.Add(new GradientStop(Color.FromArgb(255, 255, 240, 150), 1.0));
 			}
 
 			double[] r = new double[64], g = new double[64], b = new double[64];
@@ -2534,24 +2535,25 @@ namespace BrimeZo
 				AddNamedTrack("Airflow");
 				AddNamedTrack("VideoResp");
 				var wv = LoadAndAddFeatureTrack("SPO2", false);
-				if (wv==null)
-					return;
-				foreach (MySignal ms in wv.signals)
+				if (wv!=null)
 				{
-					ms.edfSignal.PhysicalMinimum.Value[0] = 80;
-					ms.edfSignal.PhysicalMaximum.Value[0] = 100;
-					ms.physMin = 80;
-					ms.physMax = 100;
-				}
+					foreach (MySignal ms in wv.signals)
+					{
+						ms.edfSignal.PhysicalMinimum.Value[0] = 80;
+						ms.edfSignal.PhysicalMaximum.Value[0] = 100;
+						ms.physMin = 80;
+						ms.physMax = 100;
+					}
 
-				wv = LoadAndAddFeatureTrack("SPO2", true);
-				foreach (MySignal ms in wv.signals)
-				{
-					ms.edfSignal.PhysicalMinimum.Value[0] = 80;
-					ms.edfSignal.PhysicalMaximum.Value[0] = 100;
-					ms.physMin = 80;
-					ms.physMax = 100;
-					ms.envelopeZoom = true;
+					wv = LoadAndAddFeatureTrack("SPO2", true);
+					foreach (MySignal ms in wv.signals)
+					{
+						ms.edfSignal.PhysicalMinimum.Value[0] = 80;
+						ms.edfSignal.PhysicalMaximum.Value[0] = 100;
+						ms.physMin = 80;
+						ms.physMax = 100;
+						ms.envelopeZoom = true;
+					}
 				}
 			}
 

@@ -2,10 +2,11 @@
  * The whole-night overview above the tracks: the X-ray (bag) or the spectrogram (bann_grid), one
  * column an epoch and 0 Hz at the top, switched by xHypButton; the hypnogram strip below it; the
  * position bar, the lights-out and lights-on lines and the head-position line over it. A click
- * raises PositionChange with the fraction of the width. A drag draws a patch Border on
- * myPatchCanvas, whose Tag is Point(start, end) as fractions of the width, and raises NewPatch: a
- * left-button drag is a Spindle patch, a right-button drag a NonSpindle one. Positions are kept as
- * fractions and placed again when the width changes, which also raises OnScaleChanged.
+ * raises PositionChange with the fraction of the width. A drag, but on an AirMax grid, draws a
+ * patch Border on myPatchCanvas, whose Tag is Point(start, end) as fractions of the width, and
+ * raises NewPatch: a left-button drag is a Spindle patch, a right-button drag a NonSpindle one.
+ * Positions are kept as fractions and placed again when the width changes, which also raises
+ * OnScaleChanged.
  */
 using System;
 using System.Windows;
@@ -102,10 +103,13 @@ namespace BrimeZo
         }
 
         /// <summary>
-        /// Lines at the epochs of lights out and lights on; a negative epoch hides its line.
+        /// Lines at the epochs of lights out and lights on; a negative epoch hides its line, and
+        /// equal epochs (the host's default 1 and 1) mean no lights, as in SimpleViewer.SetLights.
         /// </summary>
         public void SetLights(int lout, int lon, int totEpochs)
         {
+            if (lout == lon)
+                lout = lon = -1;
             lightsOutFraction = (lout < 0 || totEpochs <= 0) ? -1 : (double)lout / totEpochs;
             lightsOnFraction = (lon < 0 || totEpochs <= 0) ? -1 : (double)lon / totEpochs;
             PlaceLines();
@@ -177,7 +181,8 @@ namespace BrimeZo
         private void SpectroArea_MouseMove(object sender, MouseEventArgs e)
         {
             double x = Math.Max(0, Math.Min(spectroArea.ActualWidth, e.GetPosition(spectroArea).X));
-            if (!dragging || spectroImage.Source == null || (dragBorder == null && Math.Abs(x - dragStart.X) < 3))
+            // The AirMax grid (after EnableAccelType) lacks the X-ray rows a patch profiles: no patches there.
+            if (!dragging || spectroImage.Source == null || accelTypeBox.Visibility == Visibility.Visible || (dragBorder == null && Math.Abs(x - dragStart.X) < 3))
                 return;
             if (dragBorder == null)
             {

@@ -1,8 +1,8 @@
 /*
  * The video track: a row of thumbnails of the recording folder's video over the shown span, each
  * the frame at the time of its middle, with the time axis of the wave tracks (their width less the
- * 30-pixel button column). The video starts with the recording, so sample x of the 256 Hz signal
- * is second x / 256 of the video. ShowVideoWindow opens a window playing the video, which
+ * 30-pixel button column). The video starts with the recording, so sample x of the main signal
+ * is second x / sps of the video. ShowVideoWindow opens a window playing the video, which
  * VideoMouseMove seeks to the time under the pointer. A folder without a video leaves the track
  * empty and opens no window.
  */
@@ -27,6 +27,11 @@ namespace BrimeZo
         /// </summary>
         public int frameWidth = 0;
 
+        /// <summary>
+        /// Rate of the main signal whose sample numbers SetStartEndFrame gets; the host sets it.
+        /// </summary>
+        public double sps = 256;
+
         string videoPath = null;
         string videoFile = null;
         double startSeconds = 0;
@@ -45,7 +50,7 @@ namespace BrimeZo
         }
 
         /// <summary>
-        /// x1 and x2 are sample numbers at 256 Hz of the span shown.
+        /// x1 and x2 are sample numbers of the main signal (at sps) of the span shown.
         /// </summary>
         public void SetStartEndFrame(string path, int x1, int x2)
         {
@@ -55,8 +60,8 @@ namespace BrimeZo
                 videoFile = Directory.Exists(path) ? Directory.GetFiles(path).FirstOrDefault(f => VideoExtensions.Contains(Path.GetExtension(f).ToLower())) : null;
                 ThumbnailPanel.Children.Clear();
             }
-            startSeconds = x1 / 256.0;
-            endSeconds = x2 / 256.0;
+            startSeconds = x1 / sps;
+            endSeconds = x2 / sps;
 
             if (videoFile == null || ActualHeight == 0)
                 return;

@@ -64,8 +64,8 @@ namespace BrimeZo
         }
 
         /// <summary>
-        /// Each track starts 100 pixels high in a new Auto row at the bottom. Its row number equals
-        /// its index in Children, which the reordering handlers rely on.
+        /// Each track starts 100 pixels high in a new Auto row at the bottom. Removals leave their
+        /// rows behind, so rows follow the order of Children but may skip numbers.
         /// </summary>
         public void AddTrack(WPFWaveViewer wv)
         {
@@ -140,8 +140,8 @@ namespace BrimeZo
         }
 
         /// <summary>
-        /// Swaps the track with the one below by reinserting it one index later. It then rewrites
-        /// the Grid row of both affected children so the rows follow the new order; the last track
+        /// Swaps the track with the one below by reinserting it one index later. It then gives
+        /// every child the row of its index so the rows follow the new order; the last track
         /// stays put.
         /// </summary>
         private void Wv_TrackDown(WPFWaveViewer sender)
@@ -150,8 +150,8 @@ namespace BrimeZo
             if (currentrow == TracksHolder.Children.Count - 1) return;
             TracksHolder.Children.RemoveAt(currentrow);
             TracksHolder.Children.Insert(currentrow + 1, sender);
-            Grid.SetRow(TracksHolder.Children[currentrow], currentrow);
-            Grid.SetRow(TracksHolder.Children[currentrow + 1], currentrow + 1);
+            for (int i = 0; i < TracksHolder.Children.Count; i++)
+                Grid.SetRow(TracksHolder.Children[i], i);
         }
 
         /// <summary>
@@ -165,8 +165,8 @@ namespace BrimeZo
             if (currentrow == 0) return;
             TracksHolder.Children.RemoveAt(currentrow);
             TracksHolder.Children.Insert(currentrow - 1, sender);
-            Grid.SetRow(TracksHolder.Children[currentrow], currentrow);
-            Grid.SetRow(TracksHolder.Children[currentrow - 1], currentrow - 1);
+            for (int i = 0; i < TracksHolder.Children.Count; i++)
+                Grid.SetRow(TracksHolder.Children[i], i);
         }
 
         private void Wv_MustRedraw(WPFWaveViewer sender)
