@@ -105,9 +105,7 @@ namespace BrimeZo
                 return;
             UIElement[] shown = current.trackManager.TracksHolder.Children.Cast<UIElement>().ToArray();
             current.trackManager.RemoveAllTracks();
-            // CreateTracks takes the AirMax thermistors of the AIRMAX preset for granted.
-            if (preset != "AIRMAX" || current.GetEDFSignal("a_T1") != null)
-                current.CreateTracks(preset);
+            current.CreateTracks(preset);
             // A preset whose tracks this recording cannot show leaves the tracks as they were.
             if (current.trackManager.TracksHolder.Children.Count == 0)
                 foreach (UIElement track in shown)

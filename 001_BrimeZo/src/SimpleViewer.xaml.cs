@@ -2557,7 +2557,7 @@ namespace BrimeZo
 				}
 			}
 
-			if (preset == "AIRMAX")
+			if (preset == "AIRMAX" && GetEDFSignal("a_T1") != null)
 			{
 				WPFWaveViewer w = AddNamedTrack("(a)T1T2");
 				w.signals[0].zoom = 20; //scaling applied in track
