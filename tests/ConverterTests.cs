@@ -62,6 +62,11 @@ namespace Tests
             double[] bpm = Lines("bpm.txt").Select(l => double.Parse(l, CultureInfo.InvariantCulture)).ToArray();
             Assert.InRange(bpm.Length, 65, 75);
             Assert.All(bpm, v => Assert.InRange(v, 72, 78));
+            // seconds.txt: the time of each of those beats, so each rate is that of the span to the next beat
+            double[] seconds = Lines("seconds.txt").Select(l => double.Parse(l, CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(bpm.Length, seconds.Length);
+            for (int i = 0; i < seconds.Length - 1; i++)
+                Assert.Equal(bpm[i], 60 / (seconds[i + 1] - seconds[i]), 6);
         }
 
         [Fact]
@@ -160,7 +165,10 @@ namespace Tests
             object samples = Field(result, "Samples");
 
             Assert.Equal(750, Field(result, "PacketCount"));
-            Assert.Equal(7, ((List<int>)Field(result, "PacketLoss")).Sum());
+            var loss = (List<int>)Field(result, "PacketLoss");
+            Assert.Equal(7, loss.Sum());
+            Assert.Equal(750, loss.Count);                                  // one a packet, as the other 12.5 Hz channels
+            Assert.Equal(3, loss[100]);
             Assert.Equal(3000, ((List<long>)Field(samples, "IR")).Count);
             Assert.Equal(1500, ((List<double>)Field(samples, "T1")).Count);
             var x = (List<double>)Field(samples, "AccelX");

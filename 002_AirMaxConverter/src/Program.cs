@@ -239,7 +239,7 @@ public static class PpgProcessor
         BuildHrv(peakLocations, badLocs_0, n, out double[] hrvAbs, out double[] hrvRaw);
 
         // 13. Seconds
-        double[] seconds = BuildSeconds(peakLocations_orig);
+        double[] seconds = BuildSeconds(peakLocations);
 
         // 14. SpO2
         BuildSpo2(peakLocations_orig, null, hrvRed, hrvIr, rFilt, irFilt, n,

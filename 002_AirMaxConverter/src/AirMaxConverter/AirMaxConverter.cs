@@ -99,7 +99,7 @@ static class AirMaxConverter
 
             int raw_temp = (data[idx] | (data[idx + 1] << 8)); idx += 2;
             raw_temp = raw_temp >> 4;
-            if (raw_temp > 2048) raw_temp -= 4096;
+            if (raw_temp >= 2048) raw_temp -= 4096;
             double temp = raw_temp / 16.0 + 25.0;
 
             bool bit_vibr = ((data[idx] & 1) > 0);
@@ -149,7 +149,7 @@ static class AirMaxConverter
         }
 
         Samples samples = new Samples();
-        List<int> packetLoss = new List<int>();       // missed packets count between consecutive packets (0 = none)
+        List<int> packetLoss = new List<int>();       // one a packet: a gap's missed count at its first lost packet, else 0
         int? prevNum = null;
         RawPacket prevPacket = null;
         int realPacketsWritten = 0;
@@ -201,6 +201,7 @@ static class AirMaxConverter
                             samples.Battery.Add(Lerp(prevPacket.Battery, p.Battery, alpha));
                             samples.Temp.Add(Lerp(prevPacket.Temp, p.Temp, alpha));
                             samples.Light.Add(Lerp(prevPacket.Light, p.Light, alpha));
+                            if (k > 1) packetLoss.Add(0);
                             totalPackets++;
                         }
                         int after = samples.AccelX.Count;
