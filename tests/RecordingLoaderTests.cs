@@ -45,6 +45,13 @@ namespace Tests
             Assert.Equal(AirMaxData.Noise, Find(rec, "a_Noise").dSamples[100], 0.05);
             Assert.Equal(AirMaxData.PulseBpm, Find(rec, "a_BPM").dSamples[1500], 0.5);
             Assert.Empty(Find(rec, "a_T1").Samples);
+
+            // the header overload scales a signal of a many-signal file with that signal's own ranges
+            using var reader = new EDFReader(File.OpenRead(Directory.GetFiles(folder, "AirMax *.edf").Single()));
+            EDFHeader h = reader.ReadHeader();
+            var noise = new myEDFSignal { Samples = reader.ReadSignals()[7].Samples };
+            noise.CalculateSamples(h, noise.Samples.Length, 7);
+            Assert.Equal(Find(rec, "a_Noise").dSamples, noise.dSamples);
         }
 
         [Fact]

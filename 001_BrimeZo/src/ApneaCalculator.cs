@@ -110,7 +110,7 @@ namespace BrimeZo
                 // Check if the index is in range
                 if (index >= spos)
                 {
-                    if (barTimings[i] * sRate > epos)
+                    if (barTimings[i] * sRate >= epos)
                         return (outlocs, outvals);
                     // Append to output lists
                     outlocs.Add(index);
@@ -291,7 +291,7 @@ namespace BrimeZo
                             // get the indecies
                             int oldestIndex = ampList.Count - hungryCounter - additionalAnalysis + 1;
                             int priorIndex = oldestIndex - hungryCounter;
-                            if (oldestIndex > priorIndex - 5)
+                            if (oldestIndex - priorIndex < 5)
                                 priorIndex = oldestIndex - 5;
 
                             if (priorIndex < 0) priorIndex = 0;
@@ -309,7 +309,7 @@ namespace BrimeZo
                             }
 
                             avgRecent /= hungryCounter;
-                            avgOlder /= (oldestIndex - priorIndex);
+                            avgOlder /= Math.Max(1, oldestIndex - priorIndex);
 
 
                             if (avgRecent >= ((1f - ads.DipBy) * avgOlder))
@@ -350,7 +350,7 @@ namespace BrimeZo
 
 
 
-            int tr_value = 0;
+            double tr_value = 0;
 
             List<Marker> outputMarkers = new List<Marker>();
             for (int i = 0; i < Math.Min(starts.Count, ends.Count); i++)
@@ -359,7 +359,7 @@ namespace BrimeZo
                 double rstt = starts[i] / sps;
                 if (ende > rstt)
                 {
-                    tr_value = (int)(ende - rstt);
+                    tr_value = ende - rstt;
 
                     Marker m = new Marker();
 
@@ -670,7 +670,7 @@ namespace BrimeZo
                 if (refSignalBuffers.Count > 0)
                 {
                     double spo2end = spo2epos + ads.WinSeconds * spo2_sps;
-                    int val_inds_temp = val_inds.Count - 1;
+                    int val_inds_temp = val_inds.Count;
                     for (int pp = 0; pp < val_inds.Count; pp++)
                     {
                         if (val_inds[pp] >= spo2end)
@@ -730,6 +730,7 @@ namespace BrimeZo
                 {
                     spo2Min = spo2_vals.Min();
                     spo2Max = spo2_vals.Max();
+                    noGoodSpo2Values = false;
                 }
 
                 ApneaCalculatorResult res = new ApneaCalculatorResult();

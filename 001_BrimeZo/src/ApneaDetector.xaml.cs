@@ -184,7 +184,16 @@ namespace BrimeZo
                 // Deserializing builds the object with its default constructor, so any property
                 // missing from the file keeps its default. That includes Version, which then
                 // equals CurrentVersion and passes the check below.
-                var settings = JsonConvert.DeserializeObject<ApneaDetectorSettings>(File.ReadAllText(dlg.FileName));
+                ApneaDetectorSettings settings;
+                try
+                {
+                    settings = JsonConvert.DeserializeObject<ApneaDetectorSettings>(File.ReadAllText(dlg.FileName));
+                }
+                catch (Exception ex) when (ex is JsonException || ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    MessageBox.Show(ex.Message, "Could not read the settings file", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    return;
+                }
                 if (settings != null)
                 {
                     // Only older files are refused. For example, a file with Version 0 is rejected

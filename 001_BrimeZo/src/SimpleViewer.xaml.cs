@@ -1278,7 +1278,7 @@ namespace BrimeZo
 							else if (i < 68)
 								ann_grid[i] = spectro_lt[i - 64];
 							else if (i < 72)
-								ann_grid[i] = spectro_rt[i - 64 - 2];
+								ann_grid[i] = spectro_rt[i - 68];
 						}
 						ag = ann_grid;
 					}
@@ -1318,6 +1318,9 @@ namespace BrimeZo
 					else
 						MessageBox.Show(result.Exception.ToString());
 				}
+				// A failed build leaves no grid to save or show.
+				if (ag == null)
+					return;
 
 				string p = path + "\\ext";
 				Directory.CreateDirectory(p);
@@ -1325,14 +1328,12 @@ namespace BrimeZo
 				string ag_file = (deviceType == "ZMAX") ? "ag.dat" : "airmax_ag.dat";
 				string ann_grid_file = (deviceType == "ZMAX") ? "ann_grid.dat" : "airmax_ann_grid.dat";
 
-				FileStream fs = File.Create(p + "\\" + ag_file);
 				BinaryFormatter bf = new BinaryFormatter();
-				bf.Serialize(fs, ag);
-				fs.Close();
+				using (FileStream fs = File.Create(p + "\\" + ag_file))
+					bf.Serialize(fs, ag);
 
-				fs = File.Create(p + "\\" + ann_grid_file);
-				bf.Serialize(fs, ann_grid);
-				fs.Close();
+				using (FileStream fs = File.Create(p + "\\" + ann_grid_file))
+					bf.Serialize(fs, ann_grid);
 
 				spectro_gradient_point = 0.44;
 				Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -1672,7 +1673,7 @@ namespace BrimeZo
             double val2 = (val1 + epochsize);
 
 			DateTime n1 = acquisitiondatetime.AddSeconds(secx);
-			DateTime n2 = n1.AddSeconds(29);
+			DateTime n2 = n1.AddSeconds(epochsize - 1);
 
 			var timelabel = n1.ToString("T") + " - " + n2.ToString("T") + " -- " + val1.ToString("0.0") + "s - " + val2.ToString("0.0")+"s";
 

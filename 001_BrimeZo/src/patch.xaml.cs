@@ -128,7 +128,7 @@ namespace BrimeZo
             // The cast needs the label foreground to be a SolidColorBrush, which holds for the
             // XAML default and after SetType.
             if (t) GradStop1.Color = ((SolidColorBrush)typeLabel.Foreground).Color;
-            else GradStop1.Color = Colors.White;
+            else GradStop1.Color = Color.FromArgb(187, 0x00, 0x00, 0x00);
         }
 
         private void CloseButton_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)

@@ -62,17 +62,17 @@ namespace LibEDF_DotNet
 
 
 
-        public void CalculateSamples(EDFHeader h, int len)
+        public void CalculateSamples(EDFHeader h, int len, int signal)
         {
-            int digitalRange = h.DigitalMaximum.Value[0] - h.DigitalMinimum.Value[0];
-            float physicalRange = (float)(h.PhysicalMaximum.Value[0] - h.PhysicalMinimum.Value[0]);
+            int digitalRange = h.DigitalMaximum.Value[signal] - h.DigitalMinimum.Value[signal];
+            float physicalRange = (float)(h.PhysicalMaximum.Value[signal] - h.PhysicalMinimum.Value[signal]);
             this.dSamples = new float[len];
             for (int i = 0; i < this.dSamples.Length; i++)
             {
-                float sample = (float)this.Samples[i] - (float)h.DigitalMinimum.Value[0];
+                float sample = (float)this.Samples[i] - (float)h.DigitalMinimum.Value[signal];
                 sample /= digitalRange;
                 sample *= physicalRange;
-                sample += (float)h.PhysicalMinimum.Value[0];
+                sample += (float)h.PhysicalMinimum.Value[signal];
                 this.dSamples[i] = sample;
 
             }
