@@ -165,12 +165,12 @@ namespace BrimeZo
 
 
 
-            int step = (int)(ads.WinSeconds * sps);
-            int interval = (int)(ads.StepSeconds * sps);
+            int winLength = (int)(ads.WinSeconds * sps);
+            int stepLength = (int)(ads.StepSeconds * sps);
 
 
 
-            int holeLength = step;
+            int holeLength = winLength;
 
 
             float[] fftx = new float[holeLength];
@@ -187,7 +187,7 @@ namespace BrimeZo
                 boolRangeAndUnderNyq[i] = fftx[i] >= fromHz && fftx[i] <= ads.ToHz;
             }
 
-            int ctr = (int)(Math.Ceiling(step / (double)interval) * interval);
+            int ctr = (int)(Math.Ceiling(winLength / (double)stepLength) * stepLength);
             int rstart = 0;
             int WAIT_TIME = 12;
             double rctr = 0.00;
@@ -205,7 +205,7 @@ namespace BrimeZo
             int hungryCounter = 0;
             while (ctr < T1.Length)
             {
-                rstart = ctr - step;
+                rstart = ctr - winLength;
                 int accelRstart = rstart / 2;
                 int accelCtr = ctr / 2;
                 // accel check
@@ -238,18 +238,18 @@ namespace BrimeZo
                     double[] T1abs = HypnoMath.FFT.Abs(HypnoMath.FFT.real_fft(T1seg, holeLength), holeLength);
                     double[] T2abs = HypnoMath.FFT.Abs(HypnoMath.FFT.real_fft(T2seg, holeLength), holeLength);
 
-                    double avgT1 = 0;
-                    double avgT2 = 0;
+                    double sumT1 = 0;
+                    double sumT2 = 0;
                     for (int i = 0; i < holeLength; i++)
                     {
                         if ((boolRangeAndUnderNyq[i]))
                         {
-                            avgT1 += T1abs[i];
-                            avgT2 += T2abs[i];
+                            sumT1 += T1abs[i];
+                            sumT2 += T2abs[i];
                         }
                     }
 
-                    double apneaProcCheck = Math.Max(avgT1, avgT2);
+                    double apneaProcCheck = Math.Max(sumT1, sumT2);
 
 
 
@@ -333,7 +333,7 @@ namespace BrimeZo
                     }
 
                     if (lastWasApneaEnd && !lastWasApneaStart)
-                        ends.Add((double)ctr);
+                        ends.Add(ctr);
 
                     lastWasApneaEnd = lastWasApneaStart;
                 }
@@ -451,11 +451,11 @@ namespace BrimeZo
 
 
 
-                int step = (int)(ads.WinSeconds * sps);
-                int interval = (int)(ads.StepSeconds * sps);
+                int winLength = (int)(ads.WinSeconds * sps);
+                int stepLength = (int)(ads.StepSeconds * sps);
 
 
-                int holeLength = step;
+                int holeLength = winLength;
 
 
 
@@ -471,19 +471,19 @@ namespace BrimeZo
                     boolRangeAndUnderNyq[i] = fftx[i] >= ads.FromHz && fftx[i] <= ads.ToHz;
                 }
 
-                int numIntervals = (int)Math.Floor((Math.Min(t1.Length, t2.Length) - step) / (double)interval) + 1;
+                int numIntervals = (int)Math.Floor((Math.Min(t1.Length, t2.Length) - winLength) / (double)stepLength) + 1;
 
                 double[] amplitudes = new double[numIntervals];
                 for (int i = 0; i < numIntervals; i++)
                 {
-                    int winStart = i * (interval) - step;
+                    int winStart = i * (stepLength) - winLength;
                     if (winStart < 0) winStart = 0;
-                    if (winStart > step)
+                    if (winStart > winLength)
                     {
                         // in range
-                        double[] T1seg = new double[step];
-                        double[] T2seg = new double[step];
-                        for (int j = 0; j < step; j++)
+                        double[] T1seg = new double[winLength];
+                        double[] T2seg = new double[winLength];
+                        for (int j = 0; j < winLength; j++)
                         {
                             T1seg[j] = t1[winStart + j];
                             T2seg[j] = t2[winStart + j];
@@ -492,18 +492,18 @@ namespace BrimeZo
                         double[] T1abs = HypnoMath.FFT.Abs(HypnoMath.FFT.real_fft(T1seg, holeLength), holeLength);
                         double[] T2abs = HypnoMath.FFT.Abs(HypnoMath.FFT.real_fft(T2seg, holeLength), holeLength);
 
-                        double avgT1 = 0;
-                        double avgT2 = 0;
+                        double sumT1 = 0;
+                        double sumT2 = 0;
                         for (int j = 0; j < holeLength; j++)
                         {
                             if ((boolRangeAndUnderNyq[j]))
                             {
-                                avgT1 += T1abs[j];
-                                avgT2 += T2abs[j];
+                                sumT1 += T1abs[j];
+                                sumT2 += T2abs[j];
                             }
                         }
 
-                        amplitudes[i] = Math.Max(avgT1, avgT2);
+                        amplitudes[i] = Math.Max(sumT1, sumT2);
                     }
                     else
                     {
@@ -584,16 +584,16 @@ namespace BrimeZo
                 List<(int, int)> joinedSegments = new List<(int, int)>();
                 foreach (var segment in segments)
                 {
-                    double startPos = segment.Item1 * interval / sps - (double)step / sps;
+                    double startPos = segment.Item1 * stepLength / sps - (double)winLength / sps;
                     if (joinedSegments.Count == 0)
                     {
                         joinedSegments.Add(segment);
                         continue;
                     }
                     var lastSegment = joinedSegments[joinedSegments.Count - 1];
-                    double lastEndPos = lastSegment.Item2 * interval / sps;
+                    double lastEndPos = lastSegment.Item2 * stepLength / sps;
 
-                    if (startPos <= lastEndPos + (double)step / sps)
+                    if (startPos <= lastEndPos + (double)winLength / sps)
                     {
                         joinedSegments[joinedSegments.Count - 1] = (Math.Min(lastSegment.Item1, segment.Item1), Math.Max(lastSegment.Item2, segment.Item2));
                     }
@@ -608,8 +608,8 @@ namespace BrimeZo
                 for (int i = 0; i < segments.Count; i++)
                 {
                     var segment = segments[i];
-                    double startPos = segment.Item1 * interval / sps - (double)step / sps;
-                    double endPos = segment.Item2 * interval / sps;
+                    double startPos = segment.Item1 * stepLength / sps - (double)winLength / sps;
+                    double endPos = segment.Item2 * stepLength / sps;
 
                     if (endPos > startPos + 1)
                     {
@@ -629,8 +629,8 @@ namespace BrimeZo
                 // get the spo2 within this region
                 Marker m = markers[i];
 
-                double x1 = (double)m.sec_x1;
-                double x2 = (double)m.sec_x2;
+                double x1 = m.sec_x1;
+                double x2 = m.sec_x2;
 
 
                 double spo2spos = x1 * spo2_sps;
@@ -643,7 +643,7 @@ namespace BrimeZo
                 if (i < markers.Count - 1)
                 {
                     Marker nextMarker = markers[i + 1];
-                    double nextMarkerStart = (double)nextMarker.sec_x1;
+                    double nextMarkerStart = nextMarker.sec_x1;
                     if (nextMarkerStart < spo2epos_ext)
                     {
                         spo2epos_ext = Math.Max(x2, nextMarkerStart);
@@ -712,9 +712,9 @@ namespace BrimeZo
 
 
 
-                    var (mx1, mx2) = FindBestSegment(badVals, 0.8);
+                    var (segStart, segEnd) = FindBestSegment(badVals, 0.8);
 
-                    if (mx1 == -1 && mx2 == -1)
+                    if (segStart == -1 && segEnd == -1)
                     {
                         refTotal = 1;
                     }
@@ -723,7 +723,7 @@ namespace BrimeZo
                         refTotal = LongestPositiveStreak(badVals);
                         if (refTotal > 8) refTotal = 8;
                         if (refTotal < 3) refTotal = 0;
-                        refTotal = 1 - (double)refTotal / 8;
+                        refTotal = 1 - refTotal / 8;
                     }
                 }
                 else if (spo2_vals.Count > 0)

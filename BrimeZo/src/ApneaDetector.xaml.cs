@@ -163,7 +163,7 @@ namespace BrimeZo
                     "and calibrate best settings for a particular individual.";
             // Anchors the popup under the clicked mark. StaysOpen is false in the XAML, so the
             // next click elsewhere closes it.
-            helpPopup.PlacementTarget = (UIElement)tag;
+            helpPopup.PlacementTarget = tag;
             helpPopup.IsOpen = true;
         }
 

@@ -490,9 +490,9 @@ namespace BrimeZo
 
 				var wv = trackManager.GetTrackByHeader(chname);
 
-				bool wasAdded = (((int)Keyboard.Modifiers & 2) > 0);
+				bool ctrlPressed = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
 
-				if (wv == null | wasAdded)
+				if (wv == null | ctrlPressed)
 				{
 					LoadAndAddFeatureTrack(chname);
 				}
@@ -535,9 +535,9 @@ namespace BrimeZo
 		{
 			var wv = trackManager.GetTrackByHeader(chname);
 
-			bool wasAdded = (((int)Keyboard.Modifiers & 2) > 0);
+			bool ctrlPressed = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
 
-			if (wv == null | wasAdded)
+			if (wv == null | ctrlPressed)
 			{
 				wv = AddNamedTrack(chname);
 				if (wv != null)
@@ -651,7 +651,7 @@ namespace BrimeZo
         {
 		}
 
-        private void TrackManager_TracksResized(WPFWaveViewer[] wvs, bool flag)
+        private void TrackManager_TracksResized(WPFWaveViewer[] wvs, bool duringDrag)
         {
             if (wvs == null)
             {
@@ -661,7 +661,7 @@ namespace BrimeZo
 
             for (int i = 0; i < wvs.Length; i++)
             {
-                if (flag==false)
+                if (duringDrag==false)
                     foreach (var s in wvs[i].signals)
                         if (s.isEnvelope)
                             s.envelopeDirty = true;
@@ -889,7 +889,7 @@ namespace BrimeZo
                 return;
             }
 
-            WPFWaveViewer wv3 = null;
+            WPFWaveViewer wvUnderMouse = null;
 
             foreach (FrameworkElement fe in trackManager.TracksHolder.Children)
             {
@@ -900,16 +900,16 @@ namespace BrimeZo
                     HitTestResult r = VisualTreeHelper.HitTest(wv, e.GetPosition(wv));
                     if (r != null)
                     {
-                        wv3 = wv;
+                        wvUnderMouse = wv;
                     }
                 }
             }
 
-            bool wasAdded = (((int)Keyboard.Modifiers & 2) > 0);
+            bool ctrlPressed = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
 
-            if (wv3!=null)
+            if (wvUnderMouse!=null)
             {
-                if (wasAdded && wv3.signals.Count() > 0)
+                if (ctrlPressed && wvUnderMouse.signals.Count() > 0)
                 {
                     if (e.Delta > 0)
                         ZoomOutEpoch();
@@ -917,11 +917,11 @@ namespace BrimeZo
                         ZoomInEpoch();
                 }
 
-                else if (!wasAdded && wv3.signals.Count() > 0)
+                else if (!ctrlPressed && wvUnderMouse.signals.Count() > 0)
                 {
-                    if (e.Delta < 0 && wv3.signals.Count > 0)
+                    if (e.Delta < 0 && wvUnderMouse.signals.Count > 0)
                     {
-                        foreach (MySignal mys in wv3.signals)
+                        foreach (MySignal mys in wvUnderMouse.signals)
                         {
                             if (mys.align == VerticalAlignment.Center)
                             {
@@ -936,18 +936,18 @@ namespace BrimeZo
 
                             if (mys.align == VerticalAlignment.Stretch)
                             {
-                                if (wv3.signals[0].yticks.Length != 0)
+                                if (wvUnderMouse.signals[0].yticks.Length != 0)
                                 {
                                     double mn = (double)mys.physMin;
                                     double mx = (double)mys.physMax;
                                     double diff = mx - mn;
-                                    var p = e.GetPosition(wv3);
-                                    double val = mx - (p.Y / wv3.ActualHeight) * diff;
+                                    var p = e.GetPosition(wvUnderMouse);
+                                    double val = mx - (p.Y / wvUnderMouse.ActualHeight) * diff;
                                     mys.physMax = (mys.physMax - val) * 1.1 + val;
                                     mys.physMin = (mys.physMin - val) * 1.1 + val;
 
-                                    mys.physMin = Math.Max((double)mys.physMin, wv3.signals[0].yticks[0]);
-                                    mys.physMax = Math.Min((double)mys.physMax, wv3.signals[0].yticks[wv3.signals[0].yticks.Length-1]);
+                                    mys.physMin = Math.Max((double)mys.physMin, wvUnderMouse.signals[0].yticks[0]);
+                                    mys.physMax = Math.Min((double)mys.physMax, wvUnderMouse.signals[0].yticks[wvUnderMouse.signals[0].yticks.Length-1]);
                                 }
                             }
                         }
@@ -956,7 +956,7 @@ namespace BrimeZo
 
                     if (e.Delta > 0)
                     {
-                        foreach (MySignal mys in wv3.signals)
+                        foreach (MySignal mys in wvUnderMouse.signals)
                         {
                             if (mys.align == VerticalAlignment.Center)
                             {
@@ -971,17 +971,17 @@ namespace BrimeZo
 
                             if (mys.align == VerticalAlignment.Stretch)
                             {
-                                if (wv3.signals[0].yticks.Length != 0)
+                                if (wvUnderMouse.signals[0].yticks.Length != 0)
                                 {
                                 double mn = (double)mys.physMin;
                                 double mx = (double)mys.physMax;
                                 double diff = mx - mn;
-                                var p = e.GetPosition(wv3);
-                                double val = mx - (p.Y / wv3.ActualHeight) * diff;
+                                var p = e.GetPosition(wvUnderMouse);
+                                double val = mx - (p.Y / wvUnderMouse.ActualHeight) * diff;
                                 mys.physMax = (mys.physMax - val) / 1.1 + val;
                                 mys.physMin = (mys.physMin - val) / 1.1 + val;
-                                mys.physMin = Math.Max((double)mys.physMin, wv3.signals[0].yticks[0]);
-                                mys.physMax = Math.Min((double)mys.physMax, wv3.signals[0].yticks[wv3.signals[0].yticks.Length - 1]);
+                                mys.physMin = Math.Max((double)mys.physMin, wvUnderMouse.signals[0].yticks[0]);
+                                mys.physMax = Math.Min((double)mys.physMax, wvUnderMouse.signals[0].yticks[wvUnderMouse.signals[0].yticks.Length - 1]);
                                 }
                             }
                         }
@@ -990,11 +990,11 @@ namespace BrimeZo
                     
                     if (e.Delta != 0)
                     {
-                        foreach (var s in wv3.signals)
+                        foreach (var s in wvUnderMouse.signals)
                             if (s.isEnvelope)
                                 s.envelopeDirty = true;
                         
-                        RedrawWaveViewer(wv3);
+                        RedrawWaveViewer(wvUnderMouse);
                     }
                 }
             }
@@ -1085,7 +1085,7 @@ namespace BrimeZo
 				SetHeadAngles(dxval, dyval, dzval);
 			}
 
-			spectrogramViewer.setBarPos((double)x / GetMaxSeconds(0));
+			spectrogramViewer.setBarPos(x / GetMaxSeconds(0));
 
 			foreach (Window w in Application.Current.Windows)
 			{
@@ -1299,14 +1299,14 @@ namespace BrimeZo
 				{
 					if (result.Exception != null)
 					{
-						bool wasOutOfRangeException = false;
+						bool wasOutOfMemoryException = false;
 						foreach(var ex in result.Exception.InnerExceptions)
 						{
 							if (ex is OutOfMemoryException)
-								wasOutOfRangeException = true;
+								wasOutOfMemoryException = true;
 						}
 
-						if (wasOutOfRangeException)
+						if (wasOutOfMemoryException)
 						{
 							MessageBox.Show("Out of memory. Please run this software on a 64 bit system.");
 							Application.Current.Shutdown();
@@ -2410,7 +2410,7 @@ namespace BrimeZo
 		}
 		private void AddSpO2ReferenceSignals(WPFWaveViewer wv)
 		{
-			double offset = 0.40;
+			double dimFactor = 0.40;
 			MySignal ms;
 
 			ms = new MySignal();
@@ -2422,7 +2422,7 @@ namespace BrimeZo
 			ms.physMax = ms.edfSignal.PhysicalMaximum.Value[0];
 			ms.sps = ms.edfSignal.sps;
 			var tmpCol = ColorFromHex(PPGERRORCOL1);
-			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * offset), (byte)(tmpCol.G * offset), (byte)(tmpCol.B * offset));
+			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * dimFactor), (byte)(tmpCol.G * dimFactor), (byte)(tmpCol.B * dimFactor));
 			ms.cut_low = 0;
 			ms.cut_high = 0;
 			ms.zoom = 1;
@@ -2438,7 +2438,7 @@ namespace BrimeZo
 			ms.physMax = ms.edfSignal.PhysicalMaximum.Value[0];
 			ms.sps = ms.edfSignal.sps;
 			tmpCol = ColorFromHex(PPGERRORCOL2);
-			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * offset), (byte)(tmpCol.G * offset), (byte)(tmpCol.B * offset));
+			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * dimFactor), (byte)(tmpCol.G * dimFactor), (byte)(tmpCol.B * dimFactor));
 			ms.cut_low = 0;
 			ms.cut_high = 0;
 			ms.zoom = 1;
@@ -2458,7 +2458,7 @@ namespace BrimeZo
 			ms.zoom = 1;
 			wv.referenceSignals.Add(ms);
 			tmpCol = ColorFromHex(PPGERRORCOL3);
-			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * offset), (byte)(tmpCol.G * offset), (byte)(tmpCol.B * offset));
+			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * dimFactor), (byte)(tmpCol.G * dimFactor), (byte)(tmpCol.B * dimFactor));
 			wv.referenceThresholds.Add(ApneaCalculator.PpgCutoffs["a_PPGMEAN"]);
 
 			ms = new MySignal();
@@ -2473,7 +2473,7 @@ namespace BrimeZo
 			ms.cut_high = 0;
 			ms.zoom = 1;
 			tmpCol = ColorFromHex(PPGERRORCOL4);
-			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * offset), (byte)(tmpCol.G * offset), (byte)(tmpCol.B * offset));
+			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * dimFactor), (byte)(tmpCol.G * dimFactor), (byte)(tmpCol.B * dimFactor));
 			wv.referenceSignals.Add(ms);
 			wv.referenceThresholds.Add(ApneaCalculator.PpgCutoffs["a_PPGNEIG"]);
 
@@ -2489,7 +2489,7 @@ namespace BrimeZo
 			ms.cut_high = 0;
 			ms.zoom = 1;
 			tmpCol = ColorFromHex(PPGERRORCOL5);
-			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * offset), (byte)(tmpCol.G * offset), (byte)(tmpCol.B * offset));
+			ms.color = Color.FromArgb(tmpCol.A, (byte)(tmpCol.R * dimFactor), (byte)(tmpCol.G * dimFactor), (byte)(tmpCol.B * dimFactor));
 			wv.referenceSignals.Add(ms);
 			wv.referenceThresholds.Add(ApneaCalculator.PpgCutoffs["a_PPGMAG"]);
 		}
@@ -2739,13 +2739,12 @@ namespace BrimeZo
             if (use_epoch_size == 0) 
                 use_epoch_size = epochsize;
 
-            double mod = Math.Floor(secx / use_epoch_size) * use_epoch_size; //start of epoch n
-            SetXpos(mod);
+            double epochStart = Math.Floor(secx / use_epoch_size) * use_epoch_size; //start of epoch n
+            SetXpos(epochStart);
         }
 
         void DrawWave(MySignal mySignal, WPFWaveViewer wv, bool clearImage, bool datachanged)
         {
-			myEDFSignal mainSignal = GetMainSignal();
 			wv.HideCursor();
 
 			if (mySignal.sps == 0)
@@ -2764,12 +2763,11 @@ namespace BrimeZo
             if (data_.Length == 0)
                 return;
 
-            double range_mid = ((double)mySignal.physMax.Value+(double)mySignal.physMin.Value)  / 2;
-            double range_height = (double)mySignal.physMax.Value - (double)mySignal.physMin.Value;
-            double zeroval = mySignal.physMin.Value;
+            double range_mid = (mySignal.physMax.Value+mySignal.physMin.Value)  / 2;
+            double range_height = mySignal.physMax.Value - mySignal.physMin.Value;
             double range_max = mySignal.physMax.Value;
 
-            List<MySignal> reference1 = wv.referenceSignals;
+            List<MySignal> referenceSignals = wv.referenceSignals;
 
             float zoom = mySignal.zoom;
             if (mySignal.invert == false)
@@ -2786,11 +2784,11 @@ namespace BrimeZo
             if (H < 5)
                 return;
             
-            int x1 = (int)(((double)(secx * mySignal.sps)));
-            int x2 = (int)(((double)(x1 + epochsize * mySignal.sps)));
+            int x1 = (int)(secx * mySignal.sps);
+            int x2 = (int)(x1 + epochsize * mySignal.sps);
 
-            int x1_2 = (int)(x1 - epochsize*mySignal.sps);
-            int x2_2 = (int)(x2 + epochsize*mySignal.sps);
+            int x1Padded = (int)(x1 - epochsize*mySignal.sps);
+            int x2Padded = (int)(x2 + epochsize*mySignal.sps);
 
             if (mySignal.isEnvelope==true)
             {
@@ -2808,8 +2806,8 @@ namespace BrimeZo
                     if (GetTotEpochs(0) == data_.Length)
                         x2 = x1;
 
-                    x1_2 = x1;
-                    x2_2 = x2;
+                    x1Padded = x1;
+                    x2Padded = x2;
                 } 
                 else
                 {
@@ -2817,8 +2815,8 @@ namespace BrimeZo
                     x1 = 0;
                     x2 = data_.Length - 1;
 
-                    x1_2 = x1;
-                    x2_2 = x2;
+                    x1Padded = x1;
+                    x2Padded = x2;
                 }
                                 
             }
@@ -2830,7 +2828,7 @@ namespace BrimeZo
 			double[] data_p; // eeg data with prior epoch
             List<double[]> data_p_ref = new List<double[]>();
 
-            foreach (var s in reference1)
+            foreach (var s in referenceSignals)
             {
                 data_p_ref.Add(new double[] { });
             }
@@ -2839,18 +2837,18 @@ namespace BrimeZo
 			{
 				data_p = mySignal.drawCache;
 
-				for (int i = 0; i < reference1.Count; i++)
-					data_p_ref[i] = reference1[i].drawCache;
+				for (int i = 0; i < referenceSignals.Count; i++)
+					data_p_ref[i] = referenceSignals[i].drawCache;
 			}
 			else
 			{
-				data_p = new double[x2_2 - x1_2 + 1];
+				data_p = new double[x2Padded - x1Padded + 1];
 
-				for (int i = 0; i < reference1.Count; i++)
-					data_p_ref[i] = new double[x2_2 - x1_2 + 1];
+				for (int i = 0; i < referenceSignals.Count; i++)
+					data_p_ref[i] = new double[x2Padded - x1Padded + 1];
 
 				int k = 0;
-				for (int i = x1_2; i <= x2_2; i++)
+				for (int i = x1Padded; i <= x2Padded; i++)
 				{
 					int ind = i;
 					if (ind < 0)
@@ -2859,8 +2857,8 @@ namespace BrimeZo
 						ind = data_.Length - 1;
 
 					data_p[k] = data_[ind];
-					for (int j = 0; j < reference1.Count; j++)
-						data_p_ref[j][k] = reference1[j].edfSignal.dSamples[ind];
+					for (int j = 0; j < referenceSignals.Count; j++)
+						data_p_ref[j][k] = referenceSignals[j].edfSignal.dSamples[ind];
 
 					k++;
 				}
@@ -2881,14 +2879,14 @@ namespace BrimeZo
 
 					if (mySignal.cut_low > 0)
 					{
-						double[] data_p_4 = (double[])data_p.Clone();
-						FilterBuilder.Butterworth(data_p_4, (1d / mySignal.sps), mySignal.cut_low);
+						double[] lowPassed = (double[])data_p.Clone();
+						FilterBuilder.Butterworth(lowPassed, (1d / mySignal.sps), mySignal.cut_low);
 						for (int i = 0; i < data_p.Length; i++)
-							data_p[i] -= data_p_4[i];
-						data_p_4 = (double[])data_p.Clone();
-						FilterBuilder.Butterworth(data_p_4, (1d / mySignal.sps), mySignal.cut_low);
+							data_p[i] -= lowPassed[i];
+						lowPassed = (double[])data_p.Clone();
+						FilterBuilder.Butterworth(lowPassed, (1d / mySignal.sps), mySignal.cut_low);
 						for (int i = 0; i < data_p.Length; i++)
-							data_p[i] -= data_p_4[i];
+							data_p[i] -= lowPassed[i];
 					}
 				}
 
@@ -2904,8 +2902,8 @@ namespace BrimeZo
 
 				mySignal.drawCache = data_p;
 
-				for (int i = 0; i < reference1.Count; i++)
-					reference1[i].drawCache = data_p_ref[i];
+				for (int i = 0; i < referenceSignals.Count; i++)
+					referenceSignals[i].drawCache = data_p_ref[i];
 			}
 
             if (data_p == null)
@@ -2914,7 +2912,7 @@ namespace BrimeZo
                 return;
             }
 
-			double[] data_p44 = (double[])data_p.Clone();
+			double[] data_scaled = (double[])data_p.Clone();
 
 			double? filltovalue = null;
             
@@ -2926,35 +2924,35 @@ namespace BrimeZo
                 filltovalue = filltovalue + H / 2;
             }
 
-            for (int i = 0; i < data_p44.Length; i++)
+            for (int i = 0; i < data_scaled.Length; i++)
             {
-                data_p44[i] -= range_mid;
-                data_p44[i] /= range_height;
-                data_p44[i] *= H * zoom;
-                data_p44[i] += H / 2;
+                data_scaled[i] -= range_mid;
+                data_scaled[i] /= range_height;
+                data_scaled[i] *= H * zoom;
+                data_scaled[i] += H / 2;
             }
 
             //add offset to line
             if (mySignal.name == "OXY_IR_AC" ||mySignal.name=="NASAL L" || mySignal.name == "NASAL R")
             {
-                double mm = HypnoMath.Misc.meanOfSegment(data_p44);
-                for (int i = 0; i < data_p44.Length; i++)
+                double mm = HypnoMath.Misc.meanOfSegment(data_scaled);
+                for (int i = 0; i < data_scaled.Length; i++)
                 {
-                    data_p44[i] -= mm;
-                    data_p44[i] += H / 2;
+                    data_scaled[i] -= mm;
+                    data_scaled[i] += H / 2;
                 }
             }
             
-            WriteableBitmap bmp2 = new WriteableBitmap(W, H, 96, 96, PixelFormats.Bgra32, null);
+            WriteableBitmap bmp = new WriteableBitmap(W, H, 96, 96, PixelFormats.Bgra32, null);
             
-            if (data_p44.Length == 0)
+            if (data_scaled.Length == 0)
             {
                 return;
             }
 
-            double prev = (double)data_p44[0];
+            double prevMin = data_scaled[0];
 
-            double max2 = (double)data_p44[0];
+            double prevMax = data_scaled[0];
 
             double fact = ((double)(x2 - x1)) / ((double)W);
 
@@ -2998,16 +2996,16 @@ namespace BrimeZo
                 {
                     if (grids.Contains(j) == true && mySignal.isEnvelope == false && j>0)
                     {
-                        R2 += (byte)5;
-                        G2 += (byte)5;
-                        B2 += (byte)5;
+                        R2 += 5;
+                        G2 += 5;
+                        B2 += 5;
                         FA = 255;
                     }
                     else
                     {
-                        R2 = (byte)52;
-                        G2 = (byte)52;
-                        B2 = (byte)52;
+                        R2 = 52;
+                        G2 = 52;
+                        B2 = 52;
                         FA = 0;
                     }
 
@@ -3031,26 +3029,24 @@ namespace BrimeZo
                 int k = 0;
                 foreach (var tick in ticks)
                 {
-                    R2 = (byte)52;
-                    G2 = (byte)52;
-                    B2 = (byte)52;
+                    R2 = 52;
+                    G2 = 52;
+                    B2 = 52;
                     FA = 255;
 
-                    double dd = 0;
-
-                    dd = ((range_max - tick) / (range_height)) * H * (-zoom);
+                    double tickY = ((range_max - tick) / (range_height)) * H * (-zoom);
                     if (mySignal.align == VerticalAlignment.Center)
-                        dd -= (H / 2);
+                        tickY -= (H / 2);
 
-                    int val_ = (int)dd;
+                    int tickRow = (int)tickY;
                     
-                    if (val_ >= 0 && val_ < H)
+                    if (tickRow >= 0 && tickRow < H)
                     {
-                        pixelticks[k] = ((double)val_);
+                        pixelticks[k] = tickRow;
                         for (int j = 0; j < W; j++)
                         {
 
-                            int n = 4 * (j + W * val_);
+                            int n = 4 * (j + W * tickRow);
                             pixels[n + 0] = R2;
                             pixels[n + 1] = G2;
                             pixels[n + 2] = B2;
@@ -3072,20 +3068,19 @@ namespace BrimeZo
 
             // draw signal
             int tmp;
-            int ind1 = 1;
-            int ind2 = 1;
+            int sampleStep = 1;
+            int columnMargin = 1;
             byte A = col.A;
-            double[] zoomvals = new double[reference1.Count];
+            double[] refMins = new double[referenceSignals.Count];
 
-            for (int j = 0; j < W - ind2; j++)
+            for (int j = 0; j < W - columnMargin; j++)
             {
                 byte R = col.R;
                 byte G = col.G;
                 byte B = col.B;
 
-                double max = j;
-                double min2 = 10000;
-                double max2a = -10000;
+                double colMin = 10000;
+                double colMax = -10000;
 
                 int ind_min = -1;
                 int ind_max = -1;
@@ -3096,15 +3091,15 @@ namespace BrimeZo
                     int i1 = (int)Math.Floor(j * fact);
                     int i2 = (int)Math.Ceiling((j + 1) * fact);
 
-                    for (int i = 0 ; i < reference1.Count; i++)
-                        zoomvals[i] = 1000000;
+                    for (int i = 0 ; i < referenceSignals.Count; i++)
+                        refMins[i] = 1000000;
 
-                    for (int i = i1; i < i2; i += ind1)
+                    for (int i = i1; i < i2; i += sampleStep)
                     {
-                        min2 = Math.Min(min2, data_p44[i]);
-                        max2a = Math.Max(max2a, data_p44[i]);
-                        for (int i3 = 0; i3 < reference1.Count; i3++)
-                            zoomvals[i3] = Math.Min(zoomvals[i3], data_p_ref[i3][i]);
+                        colMin = Math.Min(colMin, data_scaled[i]);
+                        colMax = Math.Max(colMax, data_scaled[i]);
+                        for (int i3 = 0; i3 < referenceSignals.Count; i3++)
+                            refMins[i3] = Math.Min(refMins[i3], data_p_ref[i3][i]);
                     }
 
                     if (mySignal.colorArray != null)
@@ -3119,17 +3114,17 @@ namespace BrimeZo
                     ind_min = (int)Math.Floor(j * fact);
                     ind_max = (int)Math.Ceiling((j + 1) * fact);
 
-                    if (ind_max >= data_p44.Length)
-                        ind_max = data_p44.Length - 1;
-                    if (ind_max == ind_min && ind_max < data_p44.Length - 1)
+                    if (ind_max >= data_scaled.Length)
+                        ind_max = data_scaled.Length - 1;
+                    if (ind_max == ind_min && ind_max < data_scaled.Length - 1)
                         ind_max++;
 
-                    min2 = data_p44[ind_min];
-                    max2a = data_p44[ind_min];
-                    for (int i = 0; i < reference1.Count; i++)
-                        zoomvals[i] = data_p_ref[i][ind_min];
+                    colMin = data_scaled[ind_min];
+                    colMax = data_scaled[ind_min];
+                    for (int i = 0; i < referenceSignals.Count; i++)
+                        refMins[i] = data_p_ref[i][ind_min];
 
-                    int Realind = ind_min + x1_2;
+                    int Realind = ind_min + x1Padded;
                     if (mySignal.colorArray != null)
                     {
                         A = mySignal.colorArray[Realind].A;
@@ -3139,44 +3134,44 @@ namespace BrimeZo
                     }
                 }
 
-                for (int i3 = reference1.Count - 1; i3 >= 0; i3--)
+                for (int i3 = referenceSignals.Count - 1; i3 >= 0; i3--)
                 {
-                    if (zoomvals[i3] < wv.referenceThresholds[i3])
+                    if (refMins[i3] < wv.referenceThresholds[i3])
                     {
-                        R = reference1[i3].color.R;
-                        G = reference1[i3].color.G;
-                        B = reference1[i3].color.B;
-                        max2a += 2; // push the pixel up a bit
-                        max2 += 2;
+                        R = referenceSignals[i3].color.R;
+                        G = referenceSignals[i3].color.G;
+                        B = referenceSignals[i3].color.B;
+                        colMax += 2; // push the pixel up a bit
+                        prevMax += 2;
                     }
                 }
 
                 if (filltovalue != null)
-                    min2 = (double)filltovalue;
+                    colMin = (double)filltovalue;
 
-                if (max2a < min2)
+                if (colMax < colMin)
                 {
-                    double tmpMax2 = min2;
-                    min2 = max2a;
-                    max2a = tmpMax2;
+                    double tmpMax = colMin;
+                    colMin = colMax;
+                    colMax = tmpMax;
                 }
 
-                if (min2 > max2)
-                        min2 = max2;
-                if (max2a < prev)
-                    max2a = prev;
+                if (colMin > prevMax)
+                        colMin = prevMax;
+                if (colMax < prevMin)
+                    colMax = prevMin;
                 
-                min2 = Math.Max(min2, 1);
-                min2 = Math.Min(min2, H - 2);
-                max2a = Math.Max(max2a, 1);
-                max2a = Math.Min(max2a, H - 2);
+                colMin = Math.Max(colMin, 1);
+                colMin = Math.Min(colMin, H - 2);
+                colMax = Math.Max(colMax, 1);
+                colMax = Math.Min(colMax, H - 2);
 
                 {
-                    if (!(Double.IsNaN(min2) || Double.IsNaN(max2a)))
+                    if (!(Double.IsNaN(colMin) || Double.IsNaN(colMax)))
                     {
-                        for (int i = (int)min2; i <= max2a; i++)
+                        for (int i = (int)colMin; i <= colMax; i++)
                         {
-                            tmp = (int)max * 4 + i * 4 * W;
+                            tmp = j * 4 + i * 4 * W;
                             
                             pixels2[tmp] = (byte)Math.Min(255, pixels2[tmp] + B);
                             pixels2[tmp + 1] = (byte)Math.Min(255, pixels2[tmp + 1] + G);
@@ -3184,16 +3179,16 @@ namespace BrimeZo
                             pixels2[tmp + 3] = (byte)Math.Min(255, pixels2[tmp + 3] + A);
                         }
 
-                        prev = min2;
-                        max2 = max2a;
+                        prevMin = colMin;
+                        prevMax = colMax;
                     }
                 }
 			}
 
-			Int32Rect rect = new Int32Rect(0, 0, (int)bmp2.Width, (int)bmp2.Height);
+			Int32Rect rect = new Int32Rect(0, 0, (int)bmp.Width, (int)bmp.Height);
             int stride = 4 * W;
-            bmp2.WritePixels(rect, pixels2, stride, 0);
-            wv.waveImage2.Source = bmp2;
+            bmp.WritePixels(rect, pixels2, stride, 0);
+            wv.waveImage2.Source = bmp;
 		}
 
         private void spectrogramViewer_Loaded(object sender, RoutedEventArgs e)

@@ -22,19 +22,19 @@ namespace BrimeZo
     /// </summary>
     public partial class TrackManager : UserControl
     {
-        public delegate void myEvent(WPFWaveViewer[] wvs);
+        public delegate void TracksEvent(WPFWaveViewer[] wvs);
 
         /// <summary>
         /// Raised with null when any track's height may have changed, with the two resized
         /// neighbours after a drag ends, and with the pair plus true on each move during a drag.
         /// </summary>
-        public delegate void myEvent3(WPFWaveViewer[] wvs, bool flag = false);
-        public event myEvent3 TracksResized; //nasty hack with the optional argument
+        public delegate void TracksResizedEvent(WPFWaveViewer[] wvs, bool duringDrag = false);
+        public event TracksResizedEvent TracksResized; //nasty hack with the optional argument
 
-        public delegate void myEvent2(WPFWaveViewer wvs);
-        public event myEvent2 TrackPropertiesButtonClick;
-        public event myEvent2 TrackDoubleClick;
-        public event myEvent2 MustRedraw;
+        public delegate void TrackEvent(WPFWaveViewer sender);
+        public event TrackEvent TrackPropertiesButtonClick;
+        public event TrackEvent TrackDoubleClick;
+        public event TrackEvent MustRedraw;
 
         public delegate void RangeEvent(WPFWaveViewer sender, double x1, double x2);
         public event RangeEvent NewSelection;
@@ -345,7 +345,7 @@ namespace BrimeZo
                 // No drag is active, so every track is hit-tested to decide whether the pointer
                 // lies in a resize band.
                 stretchok = false;
-                int minheight = 20;//in pixels
+                int bandHeight = 20;//in pixels
                 for (int i = 0; i < TracksHolder.Children.Count; i++)
                 {
                     UIElement v = TracksHolder.Children[i];
@@ -362,13 +362,13 @@ namespace BrimeZo
                             // never count. The loop does not stop at a match, so a later track
                             // overrides an earlier one.
                             if (p.X < w.ActualWidth - 20)
-                                if (p.Y > w.ActualHeight - minheight && i < TracksHolder.Children.Count - 1)
+                                if (p.Y > w.ActualHeight - bandHeight && i < TracksHolder.Children.Count - 1)
                                 {
                                     stretchRowA = i;
                                     stretchRowB = i + 1;
                                     stretchok = true;
                                 }
-                                else if (p.Y < minheight && i >= 1)
+                                else if (p.Y < bandHeight && i >= 1)
                                 {
                                     stretchRowA = i - 1;
                                     stretchRowB = i;
@@ -407,13 +407,13 @@ namespace BrimeZo
             return null;
         }
 
-        public WPFWaveViewer GetTrackByUID(string h)
+        public WPFWaveViewer GetTrackByUID(string uid)
         {
             foreach (var v in TracksHolder.Children)
                 if (v is WPFWaveViewer)
                 {
                     WPFWaveViewer w = (WPFWaveViewer)v;
-                    if (w.trackUID == h) return w;
+                    if (w.trackUID == uid) return w;
                 }
             return null;
         }

@@ -41,7 +41,7 @@ namespace LibEDF_DotNet
 
             for (int i = 0; i < dSamples.Length; i++)
             {
-                min = (float)Math.Min(min, dSamples[i]);
+                min = Math.Min(min, dSamples[i]);
             }
 
             for (int i = 0; i < dSamples.Length; i++)
