@@ -77,12 +77,12 @@ public static class PpgProcessor
         double[] rSig = Hpf0550(rFilt);
         double[] irSig = Hpf0550(irFilt);
 
-        double[] normRes = MultiScaleNcc(rSig, KBase, Scales, n);
+        double[] normRed = MultiScaleNcc(rSig, KBase, Scales, n);
         double[] normIr = MultiScaleNcc(irSig, KBase, Scales, n);
 
         double[] normSignal = new double[n];
         for (int i = 0; i < n; i++)
-            normSignal[i] = normRes[i] + normIr[i];
+            normSignal[i] = normRed[i] + normIr[i];
 
         double peakThreshold = 0.05;
         double peakThreshold_Clean = 0.05;
@@ -94,19 +94,19 @@ public static class PpgProcessor
         int[] badLocs_0 = SetDiff(peakLocations_orig, peakLocations_strict);
         int[] peakLocations = peakLocations_strict;
 
-        double[] hrvIr = SubtractPeakEnvelope(irFilt, peakLocations_orig);
-        double[] hrvRed = SubtractPeakEnvelope(rFilt, peakLocations_orig);
+        double[] irNoDrift = SubtractPeakEnvelope(irFilt, peakLocations_orig);
+        double[] redNoDrift = SubtractPeakEnvelope(rFilt, peakLocations_orig);
 
 
-        irSig = hrvIr;
-        rSig = hrvRed;
+        irSig = irNoDrift;
+        rSig = redNoDrift;
 
-        normRes = MultiScaleNcc(rSig, KBase, Scales, n);
+        normRed = MultiScaleNcc(rSig, KBase, Scales, n);
         normIr = MultiScaleNcc(irSig, KBase, Scales, n);
 
         normSignal = new double[n];
         for (int i = 0; i < n; i++)
-            normSignal[i] = Math.Min(normRes[i], normIr[i]);
+            normSignal[i] = Math.Min(normRed[i], normIr[i]);
 
         peakLocations_orig = FindPeaks_withCleanUp(normSignal, MinPeakDistance, peakThreshold_Clean);
         peakLocations_strict = FindPeaks_withCleanUp(normSignal, MinPeakDistance, 0.6);
@@ -119,7 +119,7 @@ public static class PpgProcessor
         double[] confMean = new double[secondLen];
         double[] confNeighbors = new double[secondLen];
         double[] confMag = new double[secondLen];
-        double previous_rMean_ir_Mean_mean = 0;
+        double previousMeanShifting = 0;
         for (int i = 2; i < peakLocations_orig.Length - 2; i++)
         {
             int locA = (peakLocations_orig[i - 1] + peakLocations_orig[i]) / 2;
@@ -133,23 +133,23 @@ public static class PpgProcessor
             double[] rSegment_preA = GetSegment(rSig, locPreA, locPreB);
             double[] irSegment_preA = GetSegment(irSig, locPreA, locPreB);
             double[] rSegment_postA = GetSegment(rSig, locPostA, locPostB);
-            double[] irrSegment_postA = GetSegment(irSig, locPostA, locPostB);
+            double[] irSegment_postA = GetSegment(irSig, locPostA, locPostB);
             double r_preCorrelationCoeff = SqrCorr1D(rSegment_preA, rSegment_A);
             double ir_preCorrelationCoeff = SqrCorr1D(irSegment_preA, irSegment_A);
             double r_postCorrelationCoeff = SqrCorr1D(rSegment_postA, rSegment_A);
-            double ir_postCorrelationCoeff = SqrCorr1D(irrSegment_postA, irSegment_A);
-            double rMean_preMax = Math.Max(r_preCorrelationCoeff, ir_preCorrelationCoeff);
-            double rMean_postMax = Math.Max(r_postCorrelationCoeff, ir_postCorrelationCoeff);
-            double rMean_mean = Math.Max(rMean_preMax, rMean_postMax);
+            double ir_postCorrelationCoeff = SqrCorr1D(irSegment_postA, irSegment_A);
+            double preCorrMax = Math.Max(r_preCorrelationCoeff, ir_preCorrelationCoeff);
+            double postCorrMax = Math.Max(r_postCorrelationCoeff, ir_postCorrelationCoeff);
+            double corrMax = Math.Max(preCorrMax, postCorrMax);
             double rSway = SwayOfSegment(rSegment_A);
             double irSway = SwayOfSegment(irSegment_A);
             double rPreSway = SwayOfSegment(rSegment_preA);
             double irPreSway = SwayOfSegment(irSegment_preA);
             double rPostSway = SwayOfSegment(rSegment_postA);
-            double irPostSway = SwayOfSegment(irrSegment_postA);
+            double irPostSway = SwayOfSegment(irSegment_postA);
             double rSwayDist = Math.Max(Math.Abs(rSway - rPreSway) / (rSway + rPreSway), Math.Abs(rSway - rPostSway) / (rSway + rPostSway));
             double irSwayDist = Math.Max(Math.Abs(irSway - irPreSway) / (irSway + irPreSway), Math.Abs(irSway - irPostSway) / (irSway + irPostSway));
-            double rrSwaySim = Math.Max(rSwayDist, irSwayDist);  // 越小越好
+            double swayDist = Math.Max(rSwayDist, irSwayDist);  // 越小越好
 
             double rMax = Double.MinValue, irMax = Double.MinValue;
             double rSigMax = Double.MinValue, irSigMax = Double.MinValue;
@@ -158,9 +158,9 @@ public static class PpgProcessor
             int rMinInd = -1, irMinInd = -1;
             for (int ii = locA; ii < locB; ii++)
             {
-                if (normRes[ii] > rMax)
+                if (normRed[ii] > rMax)
                 {
-                    rMax = normRes[ii];
+                    rMax = normRed[ii];
                 }
                 if (normIr[ii] > irMax)
                 {
@@ -197,15 +197,15 @@ public static class PpgProcessor
             double timeShifting = Math.Max(Math.Abs(rMaxInd - irMaxInd) / 25.0, Math.Abs(rMinInd - irMinInd) / 25.0);
 
             double meanShifting = Math.Max(Math.Abs(rMean), Math.Abs(irMean)) / 1000;
-            double meanShifting_diff = Math.Abs(meanShifting - previous_rMean_ir_Mean_mean);
-            previous_rMean_ir_Mean_mean = meanShifting;
+            double meanShifting_diff = Math.Abs(meanShifting - previousMeanShifting);
+            previousMeanShifting = meanShifting;
             for (int h = locA; h < locB; h++)
             {
                 confShape[h] = rReliability;
                 confTime[h] = 1 - timeShifting;
                 confMean[h] = 1 - meanShifting_diff;
-                confNeighbors[h] = 1 - (rMean_mean / ((locB - locA) * 10000));
-                confMag[h] = 1 - rrSwaySim;
+                confNeighbors[h] = 1 - (corrMax / ((locB - locA) * 10000));
+                confMag[h] = 1 - swayDist;
             }
         }
 
@@ -242,7 +242,7 @@ public static class PpgProcessor
         double[] seconds = BuildSeconds(peakLocations);
 
         // 14. SpO2
-        BuildSpo2(peakLocations_orig, null, hrvRed, hrvIr, rFilt, irFilt, n,
+        BuildSpo2(peakLocations_orig, null, redNoDrift, irNoDrift, rFilt, irFilt, n,
                   out double[] spo2Full, out double[] spo2Raw);
 
         return new Result
@@ -261,8 +261,8 @@ public static class PpgProcessor
             HrvRaw = hrvRaw,
             Spo2Raw = spo2Raw,
             SecondsRaw = seconds,
-            IrNoDrift = hrvIr,
-            RedNoDrift = hrvRed
+            IrNoDrift = irNoDrift,
+            RedNoDrift = redNoDrift
         };
     }
 
@@ -292,16 +292,16 @@ public static class PpgProcessor
                 irBeats.Add(beatIR);
                 rBeats.Add(beatR);
             }
-            double avgLen_rError = irBeats.Average(seg => seg.Max() - seg.Min());
-            double avgLen_irError = rBeats.Average(seg => seg.Max() - seg.Min());
+            double avgIrSway = irBeats.Average(seg => seg.Max() - seg.Min());
+            double avgRedSway = rBeats.Average(seg => seg.Max() - seg.Min());
 
-            double[][] simRed = new double[nBeats][];
             double[][] simIr = new double[nBeats][];
+            double[][] simRed = new double[nBeats][];
             double[][] simThreshold = new double[nBeats][];
             for (int i = 0; i < nBeats; i++)
             {
-                simRed[i] = new double[nBeats];
                 simIr[i] = new double[nBeats];
+                simRed[i] = new double[nBeats];
                 simThreshold[i] = new double[nBeats];
             }
             List<double> simOfThreshold = new List<double>();
@@ -312,22 +312,22 @@ public static class PpgProcessor
                     if (j < i)
                     {
                         // — IR —
-                        int maxL = irBeats[i].Length;
-                        int minL = irBeats[j].Length;
-                        int maxLen = Math.Max(maxL, minL);
+                        int lenI = irBeats[i].Length;
+                        int lenJ = irBeats[j].Length;
+                        int maxLen = Math.Max(lenI, lenJ);
                         var segAiR = MeanCenter(ResizeStretch(irBeats[i], maxLen));
                         var segBiR = MeanCenter(ResizeStretch(irBeats[j], maxLen));
-                        simRed[i][j] = SqrCorr1D(segAiR, segBiR);
+                        simIr[i][j] = SqrCorr1D(segAiR, segBiR);
 
                         // — Red —
-                        maxL = rBeats[i].Length;
-                        minL = rBeats[j].Length;
-                        maxLen = Math.Max(maxL, minL);
+                        lenI = rBeats[i].Length;
+                        lenJ = rBeats[j].Length;
+                        maxLen = Math.Max(lenI, lenJ);
                         var segAr = MeanCenter(ResizeStretch(rBeats[i], maxLen));
                         var segBr = MeanCenter(ResizeStretch(rBeats[j], maxLen));
-                        simIr[i][j] = SqrCorr1D(segAr, segBr);
+                        simRed[i][j] = SqrCorr1D(segAr, segBr);
 
-                        simThreshold[i][j] = Math.Max(simRed[i][j], simIr[i][j]);
+                        simThreshold[i][j] = Math.Max(simIr[i][j], simRed[i][j]);
                         simOfThreshold.Add(simThreshold[i][j]);
                     }
                 }
@@ -352,9 +352,7 @@ public static class PpgProcessor
                 }
                 rIrBeatsSum[i] = sum;
             }
-            var (middleValues, pdfValues) = ComputeKde(rIrBeatsSum.Take(nBeats).Select(x => (double)x).ToArray(), 512);
-            double[] xGrid = middleValues;
-            double[] yGrid = pdfValues;
+            var (xGrid, yGrid) = ComputeKde(rIrBeatsSum, 512);
 
             // 4) 寻找唯一的低谷
             List<int> valleys = new List<int>();
@@ -375,23 +373,23 @@ public static class PpgProcessor
             }
             else
             {
-                double perferValueOf_rIrBeatsSum = 6115 * (avgLen_rError + avgLen_irError);
-                int chosisLocsIndex = valleys[0];
-                double maxDistance = Math.Abs(xGrid[chosisLocsIndex] - perferValueOf_rIrBeatsSum);
+                double preferredRowSum = 6115 * (avgIrSway + avgRedSway);
+                int chosenValley = valleys[0];
+                double minDistance = Math.Abs(xGrid[chosenValley] - preferredRowSum);
                 foreach (var loc in valleys)
                 {
-                    double distance = Math.Abs(xGrid[loc] - perferValueOf_rIrBeatsSum);
-                    if (distance < maxDistance)
+                    double distance = Math.Abs(xGrid[loc] - preferredRowSum);
+                    if (distance < minDistance)
                     {
-                        maxDistance = distance;
-                        chosisLocsIndex = loc;
+                        minDistance = distance;
+                        chosenValley = loc;
                     }
                 }
-                double chosisValue = xGrid[chosisLocsIndex];
+                double rowSumThreshold = xGrid[chosenValley];
 
                 for (int i = 0; i < nBeats; i++)
                 {
-                    if (rIrBeatsSum[i] > chosisValue)
+                    if (rIrBeatsSum[i] > rowSumThreshold)
                         lowScoreBeatIndexAll.Add(i);
                 }
 
@@ -400,8 +398,8 @@ public static class PpgProcessor
                 {
                     if (index + idx1 + 1 < locsAll.Length)
                     {
-                        double t1 = locsAll[index + idx1] / (double)Fs;
-                        double t2 = locsAll[index + idx1 + 1] / (double)Fs;
+                        double t1 = locsAll[index + idx1] / Fs;
+                        double t2 = locsAll[index + idx1 + 1] / Fs;
                         Console.WriteLine("Bad beat at " + t1 + "-" + t2 + "s (rowSum=" + rIrBeatsSum[index].ToString("F2") + ")");
                         for (int i = locsAll[index + idx1]; i < locsAll[index + idx1 + 1]; i++)
                             Confidence[i] = 0;
@@ -410,7 +408,7 @@ public static class PpgProcessor
             }
 
             if (bSaveImage)
-                SaveMatricesAsImage(simRed, simIr, simThreshold, startSeconds + "-" + endSeconds + ".png", 1000, 0, false, 10);
+                SaveMatricesAsImage(simIr, simRed, simThreshold, startSeconds + "-" + endSeconds + ".png", 1000, 0, false, 10);
         }
 
     }
@@ -860,7 +858,7 @@ public static class PpgProcessor
 
         // 3) Build cumulative‐sum & cumulative‐sumsquares of x (0 outside [0, N))
         //    length = (N + 2*M + 1) so we can query any window x[i … i+M].
-        int L = (int)N + 2 * (int)M;
+        int L = N + 2 * M;
         var cumsumX = new double[L + 1];
         var csumX2 = new double[L + 1];
 
@@ -888,8 +886,8 @@ public static class PpgProcessor
 
         for (int i = 0; i < outLen; i++)
         {
-            sumXWindow[i] = cumsumX[i + (int)M] - cumsumX[i];
-            sumX2Window[i] = csumX2[i + (int)M] - csumX2[i];
+            sumXWindow[i] = cumsumX[i + M] - cumsumX[i];
+            sumX2Window[i] = csumX2[i + M] - csumX2[i];
         }
 
         // 4b) Raw full cross‐correlation: rawCrossCorr[i + j] += tVec[M−1−i] * xVec[j]
@@ -1216,8 +1214,8 @@ public static class PpgProcessor
         var loc = FindPeaks(x, minDist, minHeight);
 
         // Step 2: clean‐up logic
-        var remove1 = new List<int>();
-        var remove2 = new List<int>();
+        var insertPeaks = new List<int>();
+        var removePeaks = new List<int>();
 
         for (int i = 2; i < loc.Length - 3; i++)
         {
@@ -1233,7 +1231,7 @@ public static class PpgProcessor
             if (distAfter > distBefore * RISE_FACTOR && distAfter > distAfter2 * RISE_FACTOR)
             {
                 // insert a missing peak in the middle of the gap
-                remove1.Add(loc[i] + distAfter / 2);
+                insertPeaks.Add(loc[i] + distAfter / 2);
             }
             else if (
                 distAfter < distBefore * SINK_FACTOR &&
@@ -1243,18 +1241,18 @@ public static class PpgProcessor
                 )
             {
                 // drop the spurious extra peak
-                remove2.Add(loc[i + 1]);
+                removePeaks.Add(loc[i + 1]);
             }
         }
 
-        var removeHashSet = new HashSet<int>(remove2);
+        var removeHashSet = new HashSet<int>(removePeaks);
         var newLoc = new List<int>();
         foreach (var idx in loc)
         {
             if (!removeHashSet.Contains(idx))
                 newLoc.Add(idx);
         }
-        newLoc.AddRange(remove1);
+        newLoc.AddRange(insertPeaks);
         newLoc.Sort();
 
         return newLoc.ToArray();
@@ -1289,39 +1287,39 @@ public static class PpgProcessor
     // ─────────────────────────────────────────────────────────────────────
 
     private static void BuildBpm(
-        int[] ggg,
+        int[] peakLocations,
         int[] badLocs,
         int n,
         out double[] bpmFull,
         out double[] bpmRaw)
     {
         bpmFull = Fill(n, double.NaN);
-        var tmp = new double[ggg.Length - 1];
+        var tmp = new double[peakLocations.Length - 1];
 
-        for (int i = 0; i < ggg.Length - 1; i++)
+        for (int i = 0; i < peakLocations.Length - 1; i++)
         {
-            double val = 60.0 / ((ggg[i + 1] - ggg[i]) / Fs);
+            double val = 60.0 / ((peakLocations[i + 1] - peakLocations[i]) / Fs);
             tmp[i] = val;
-            FillRangeLinear(bpmFull, ggg[i], ggg[i + 1], val, val);
+            FillRangeLinear(bpmFull, peakLocations[i], peakLocations[i + 1], val, val);
         }
         bpmRaw = tmp;
     }
 
     private static void BuildHrv(
-        int[] ggg,
+        int[] peakLocations,
         int[] badLocs,
         int n,
         out double[] hrvFull,
         out double[] hrvRaw)
     {
         hrvFull = Fill(n, double.NaN);
-        var tmp = Fill(ggg.Length - 1, double.NaN);
+        var tmp = Fill(peakLocations.Length - 1, double.NaN);
 
-        var ibi = new double[ggg.Length - 1];
+        var ibi = new double[peakLocations.Length - 1];
         for (int i = 0; i < ibi.Length; i++)
-            ibi[i] = (ggg[i + 1] - ggg[i]) / Fs * 1000.0;
+            ibi[i] = (peakLocations[i + 1] - peakLocations[i]) / Fs * 1000.0;
 
-        for (int i = HrvWindow; i <= ggg.Length - 2; i++)
+        for (int i = HrvWindow; i <= peakLocations.Length - 2; i++)
         {
             double acc = 0.0;
             for (int k = i - HrvWindow; k < i - 1; k++)
@@ -1331,16 +1329,16 @@ public static class PpgProcessor
             }
             double val = Math.Sqrt(acc / (HrvWindow - 1));
             tmp[i - 1] = val;
-            FillRangeLinear(hrvFull, ggg[i - 1], ggg[i], val, val);
+            FillRangeLinear(hrvFull, peakLocations[i - 1], peakLocations[i], val, val);
         }
         hrvRaw = tmp;
     }
 
-    private static double[] BuildSeconds(int[] ggg)
+    private static double[] BuildSeconds(int[] peakLocations)
     {
-        var tmp = new double[ggg.Length - 1];
+        var tmp = new double[peakLocations.Length - 1];
         for (int i = 0; i < tmp.Length; i++)
-            tmp[i] = (double)ggg[i] / Fs;
+            tmp[i] = peakLocations[i] / Fs;
         return tmp;
     }
 
@@ -1349,7 +1347,7 @@ public static class PpgProcessor
     // ─────────────────────────────────────────────────────────────────────
 
     private static void BuildSpo2(
-        int[] ggg,
+        int[] peakLocations,
         int[] badLocs,
         double[] Ra,
         double[] IRa,
@@ -1360,18 +1358,18 @@ public static class PpgProcessor
         out double[] spo2Raw)
     {
         spo2Full = Fill(n, double.NaN);
-        var tmp = Fill(ggg.Length - 1, double.NaN);
+        var tmp = Fill(peakLocations.Length - 1, double.NaN);
 
-        for (int i = 1; i < ggg.Length - 2; i++)
+        for (int i = 1; i < peakLocations.Length - 2; i++)
         {
-            int dy1 = (ggg[i] + ggg[i - 1]) / 2;
-            int dy2 = (ggg[i] + ggg[i + 1]) / 2;
+            int segStart = (peakLocations[i] + peakLocations[i - 1]) / 2;
+            int segEnd = (peakLocations[i] + peakLocations[i + 1]) / 2;
 
-            double dIR_max = IRa[dy1], dIR_min = IRa[dy1];
-            double dR_max = Ra[dy1], dR_min = Ra[dy1];
+            double dIR_max = IRa[segStart], dIR_min = IRa[segStart];
+            double dR_max = Ra[segStart], dR_min = Ra[segStart];
             double sumIR = 0, sumR = 0;
             int count = 0;
-            for (int k = dy1; k <= dy2; k++)
+            for (int k = segStart; k <= segEnd; k++)
             {
                 if (IRa[k] > dIR_max)
                 {
@@ -1400,7 +1398,7 @@ public static class PpgProcessor
             double ratio = (dRdiff / dRmean) / (dIRdiff / dIRmean);
             double val = 110 - 25 * ratio;
             tmp[i] = val;
-            FillRange(spo2Full, dy1, dy2, tmp[i]);
+            FillRange(spo2Full, segStart, segEnd, tmp[i]);
         }
         spo2Raw = tmp;
     }

@@ -91,8 +91,8 @@ static class AirMaxConverter
 
             int cnt = data[idx++];
 
+            int raw_t1_1 = (data[idx] | (data[idx + 1] << 8)); idx += 2;
             int raw_t2_1 = (data[idx] | (data[idx + 1] << 8)); idx += 2;
-            int raw_t2_0 = (data[idx] | (data[idx + 1] << 8)); idx += 2;
 
             int raw_batt = (data[idx] | (data[idx + 1] << 8)); idx += 2;
             double battery = raw_batt * 2.0 * 3.0 / 4096.0;
@@ -112,16 +112,16 @@ static class AirMaxConverter
             int light = data[offset + 47];
 
             int t1_0 = data[offset + 39] | (data[offset + 40] << 8);
-            int t1_1 = data[offset + 41] | (data[offset + 42] << 8);
+            int t2_0 = data[offset + 41] | (data[offset + 42] << 8);
             long[] IR = new long[4];
             long[] R = new long[4];
 
             for (int i = 0; i < 4; i++)
             {
-                long ir = ((data[idx] & 3L) << 16 | (long)(data[idx + 1] << 8) | data[idx + 2]); idx += 3;
                 long red = ((data[idx] & 3L) << 16 | (long)(data[idx + 1] << 8) | data[idx + 2]); idx += 3;
-                IR[i] = red;
-                R[i] = ir;
+                long ir = ((data[idx] & 3L) << 16 | (long)(data[idx + 1] << 8) | data[idx + 2]); idx += 3;
+                IR[i] = ir;
+                R[i] = red;
             }
             RawPacket packet = new RawPacket
             {
@@ -138,10 +138,10 @@ static class AirMaxConverter
                 Red = R,
             };
             packet.T1[0] = ParseNum(t1_0);
-            packet.T1[1] = ParseNum(raw_t2_1);
+            packet.T1[1] = ParseNum(raw_t1_1);
 
-            packet.T2[0] = ParseNum(t1_1);
-            packet.T2[1] = ParseNum(raw_t2_0);
+            packet.T2[0] = ParseNum(t2_0);
+            packet.T2[1] = ParseNum(raw_t2_1);
 
             packets.Add(packet);
             numPackets++;
@@ -162,10 +162,10 @@ static class AirMaxConverter
                 int expected = (prevNum.Value + 1) % 256;     // packet_num wraps at 256
                 if (p.PacketNum != expected)
                 {
-                    int diskIdx = specialInterpolatedEntries.FindIndex(e => e.Item2 == realPacketsWritten + DISCONNECT_MARKER_PACKET_OFFSET);
-                    if (diskIdx >= 0)
+                    int disconnectIdx = specialInterpolatedEntries.FindIndex(e => e.Item2 == realPacketsWritten + DISCONNECT_MARKER_PACKET_OFFSET);
+                    if (disconnectIdx >= 0)
                     {
-                        missed = (int)specialInterpolatedEntries[diskIdx].Item1;
+                        missed = specialInterpolatedEntries[disconnectIdx].Item1;
                         Log.Error("Injecting time-based count of " + missed + " - Due to an AirMax disconnection during the recording, there may be a signal gap!");
                     }                       
                     else
@@ -424,11 +424,11 @@ static class AirMaxConverter
                 sime[i] = 0;
 
             int idx1Start = Math.Max(0, Math.Min(B, acSignal.Length - 1));
-            int idx1Length = Math.Max(0, Math.Min(C, acSignal.Length));
+            int idx1End = Math.Max(0, Math.Min(C, acSignal.Length));
             int idx2Start = Math.Max(0, Math.Min(A, acSignal.Length - 1));
-            int idx2Length = Math.Max(0, Math.Min(B, acSignal.Length));
-            double[] w1 = new double[idx1Length - idx1Start];
-            double[] w2 = new double[idx2Length - idx2Start];
+            int idx2End = Math.Max(0, Math.Min(B, acSignal.Length));
+            double[] w1 = new double[idx1End - idx1Start];
+            double[] w2 = new double[idx2End - idx2Start];
             Array.Copy(acSignal, idx1Start, w1, 0, w1.Length);
             Array.Copy(acSignal, idx2Start, w2, 0, w2.Length);
 
@@ -525,7 +525,7 @@ static class AirMaxConverter
         double[] ppgConfidenceNeighbors, double[] ppgConfidenceMag,
         string deviceID)
     {
-        int waveLen2 = samples.T1.Count / 50;
+        int numRecords = samples.T1.Count / 50;
 
         string tz2 = "UTC" + (tzOffsetMinutes >= 0 ? "+" : "-") +
                     (Math.Abs(tzOffsetMinutes / 60)).ToString("D2") +
@@ -534,20 +534,14 @@ static class AirMaxConverter
         string fileDT = recordingStart.ToString($"yyyyMMdd_HHmmss_{tz2}");
         string outFile = Path.Combine(folder, "AirMax " + fileDT + ".edf");
 
-        double[] IRraw = ppgIRNoDrift;
-        double[] RedRaw = ppgRedNoDrift;
-        double irMax = Math.Max(Math.Abs(IRraw.Min()),Math.Abs(IRraw.Max())); // used for the IR physical range
-        double redMax = Math.Max(Math.Abs(RedRaw.Min()), Math.Abs(RedRaw.Max()));
+        double irMax = Math.Max(Math.Abs(ppgIRNoDrift.Min()),Math.Abs(ppgIRNoDrift.Max())); // used for the IR physical range
+        double redMax = Math.Max(Math.Abs(ppgRedNoDrift.Min()), Math.Abs(ppgRedNoDrift.Max()));
 
-        // Resample Light (stim activations from device) to waveLen2*2
+        // Resample Light (stim activations from device) to numRecords*2
         double[] light = samples.Light.ToArray();
-        double[] motorActive = Interp(Linspace(0, light.Length - 1, waveLen2 * 2),
+        double[] lightResamp = Interp(Linspace(0, light.Length - 1, numRecords * 2),
                               Enumerable.Range(0, light.Length).Select(i => (double)i).ToArray(),
                               light, light[0], light[light.Length - 1]);
-
-        // SpO2 and BPM are already at the output rate
-        double[] spo2Resamp = spo2Full;
-        double[] bpmResamp  = bpmFull;
 
         // EDF signal definitions
         List<string> labels = new() { "T1", "T2", "IR_HP", "RED_HP", "Accel_X", "Accel_Y", "Accel_Z", "Noise", "Battery", "Temp", "PktLoss", "Light", "Motor" };
@@ -578,7 +572,7 @@ static class AirMaxConverter
         WriteAscii(w, recordingStart.ToString("HH.mm.ss"), 8);                                  // starttime 8
         WriteAscii(w, (256 + nSig * 256).ToString(), 8);                                        // header    8
         WriteAscii(w, " ", 44);                                                                  // reserved  44
-        WriteAscii(w, waveLen2.ToString(), 8);                                                  // nrecords  8
+        WriteAscii(w, numRecords.ToString(), 8);                                                // nrecords  8
         WriteAscii(w, "2       ", 8);                                                           // duration  8
         WriteAscii(w, nSig.ToString(), 4);                                                      // nsignals  4
 
@@ -603,28 +597,28 @@ static class AirMaxConverter
         // reserved (type 32 — empty)
         for (int i = 0; i < nSig; i++) WriteAscii(w, " ", 32);
 
-        short[] t1Out     = ClipToInt16(samples.T1.Select(v => v));                                // int16
-        short[] t2Out     = ClipToInt16(samples.T2.Select(v => v));                                // int16
-        short[] irOut     = Prescale(IRraw, -irHpRange, irHpRange);                                // dynamic range
-        short[] redOut    = Prescale(RedRaw, -redHpRange, redHpRange);                             // dynamic range
-        short[] accXout   = ClipToInt16(samples.AccelX.Select(v => v));                            // int16
-        short[] accYout   = ClipToInt16(samples.AccelY.Select(v => v));                            // int16
-        short[] accZout   = ClipToInt16(samples.AccelZ.Select(v => v));                            // int16
+        short[] t1Out     = ClipToInt16(samples.T1);                                               // int16
+        short[] t2Out     = ClipToInt16(samples.T2);                                               // int16
+        short[] irOut     = Prescale(ppgIRNoDrift, -irHpRange, irHpRange);                         // dynamic range
+        short[] redOut    = Prescale(ppgRedNoDrift, -redHpRange, redHpRange);                      // dynamic range
+        short[] accXout   = ClipToInt16(samples.AccelX);                                           // int16
+        short[] accYout   = ClipToInt16(samples.AccelY);                                           // int16
+        short[] accZout   = ClipToInt16(samples.AccelZ);                                           // int16
         short[] noiseOut  = Prescale(samples.Noise.ToArray(), 0, 10);                              // range 0-10
         short[] battOut   = Prescale(samples.Battery.ToArray(), 0, 5);                             // range 0-5
         short[] tempOut   = Prescale(samples.Temp.ToArray(), 0, 50);                               // range 0-50
         short[] pktOut    = ClipToInt16(packetLoss.Select(v => (double)v));                        // int16
-        short[] motorOut  = Prescale(motorActive, 0, 255);                                         // range 0-255
-        short[] vibOut    = ClipToInt16(samples.isVibrating.Select(v => v));                       // int16
+        short[] lightOut  = Prescale(lightResamp, 0, 255);                                         // range 0-255
+        short[] vibOut    = ClipToInt16(samples.isVibrating);                                      // int16
         short[]? sConfShape = ppgConfidenceShape != null ? Prescale(ppgConfidenceShape, 0, 1) : null;
         short[]? sConfTime = ppgConfidenceTime != null ? Prescale(ppgConfidenceTime, 0, 1) : null;
         short[]? sConfMean = ppgConfidenceMean != null ? Prescale(ppgConfidenceMean, 0, 1) : null;
         short[]? sConfNeig = ppgConfidenceNeighbors != null ? Prescale(ppgConfidenceNeighbors, 0, 1) : null;
         short[]? sConfMag = ppgConfidenceMag != null ? Prescale(ppgConfidenceMag, 0, 1) : null;
-        short[]? spo2In   = spo2Resamp != null ? Prescale(spo2Resamp, -1, 110) : null;    // range -1-110
-        short[]? bpmIn    = bpmResamp != null ? Prescale(bpmResamp, -1, 300) : null;      // range -1-300
+        short[]? spo2Out  = spo2Full != null ? Prescale(spo2Full, -1, 110) : null;    // range -1-110
+        short[]? bpmOut   = bpmFull != null ? Prescale(bpmFull, -1, 300) : null;      // range -1-300
 
-        for (int r = 0; r < waveLen2; r++)
+        for (int r = 0; r < numRecords; r++)
         {
             // T1 & T2 (50 samples/record)
             WriteInt16Array(w, t1Out,  r * 50,  50);
@@ -641,12 +635,12 @@ static class AirMaxConverter
             WriteInt16Array(w, tempOut,   r * 25,  25);
             WriteInt16Array(w, pktOut,    r * 25,  25);
             // Light (2 samples/record)
-            WriteInt16Array(w, motorOut,  r * 2,  2);
+            WriteInt16Array(w, lightOut,  r * 2,  2);
             // Motor (25 samples/record)
             WriteInt16Array(w, vibOut,   r * 25,  25);
             // SpO2 & BPM (100 samples/record)
-            if (spo2In != null) WriteInt16Array(w, spo2In, r * 100, 100);
-            if (bpmIn  != null) WriteInt16Array(w, bpmIn,  r * 100, 100);
+            if (spo2Out != null) WriteInt16Array(w, spo2Out, r * 100, 100);
+            if (bpmOut  != null) WriteInt16Array(w, bpmOut,  r * 100, 100);
             // Confidence Shape
             if (sConfShape != null) WriteInt16Array(w, sConfShape, r * 100, 100);
             // Confidence Time
@@ -782,16 +776,16 @@ static class AirMaxConverter
             int inPeakEnd    = Math.Min(n - 1, peakIdx + 6);
             int outPeakStart = Math.Max(0, peakIdx - 18);
             int outPeakEnd   = Math.Min(n - 1, peakIdx + 18);
-            int stimIdxInPeakStart  = Math.Max(0, peakIdx - 6 - 1);
-            int stimIdxInPeakEnd    = Math.Min(n - 1, peakIdx + 6 + 1);
+            int leftFlankEnd    = Math.Max(0, peakIdx - 6 - 1);
+            int rightFlankStart = Math.Min(n - 1, peakIdx + 6 + 1);
 
-            double inPeakActivity = 0, stimIdxInPeakActivity = 0, stimIdxOutPeakActivity = 0;
+            double inPeakActivity = 0, leftFlankActivity = 0, rightFlankActivity = 0;
             for (int i = inPeakStart; i <= inPeakEnd; i++) inPeakActivity += diff[i];
-            for (int i = outPeakStart; i <= stimIdxInPeakStart; i++) stimIdxInPeakActivity += diff[i];
-            for (int i = stimIdxInPeakEnd; i <= outPeakEnd; i++) stimIdxOutPeakActivity += diff[i];
+            for (int i = outPeakStart; i <= leftFlankEnd; i++) leftFlankActivity += diff[i];
+            for (int i = rightFlankStart; i <= outPeakEnd; i++) rightFlankActivity += diff[i];
 
             // A real stim shows in-peak motion of more than twice the motion on each side
-            bool isSham = !(inPeakActivity > 2 * stimIdxInPeakActivity) || !(inPeakActivity > 2 * stimIdxOutPeakActivity);
+            bool isSham = !(inPeakActivity > 2 * leftFlankActivity) || !(inPeakActivity > 2 * rightFlankActivity);
             regionInfos.Add((timeSec, isSham));
 
             if (isSham)
@@ -824,7 +818,7 @@ static class AirMaxConverter
                     prevSham = isSham;
                 }
             }
-            double totalSec = (double)n / 12.5;
+            double totalSec = n / 12.5;
             regionLines.Add($"{prevSec.ToString("F2", culture)}s-{totalSec.ToString("F2", culture)}s, {(prevSham ? "#ffff0000, SHAM" : "#ff00ff00, NO SHAM")}");
             File.WriteAllLines(Path.Combine(folder, "sham_regions.mrk"), regionLines);
             Log.Info($"Written sham_regions.mrk");
@@ -908,10 +902,10 @@ static class AirMaxConverter
                 }
                 var parts = line.Split(' ');
                 if (line.StartsWith("INTERPOLATED_COUNT_WITH_MILLISECONDS") && parts.Length >= 3 &&
-                    int.TryParse(parts[1], out int lineArgument1) &&
-                    int.TryParse(parts[2], out int lineArgument2))
+                    int.TryParse(parts[1], out int missedCount) &&
+                    int.TryParse(parts[2], out int packetIndex))
                 {
-                    specialInterpolatedEntries.Add((lineArgument1, lineArgument2));
+                    specialInterpolatedEntries.Add((missedCount, packetIndex));
                 }
             }
         }
@@ -935,10 +929,9 @@ static class AirMaxConverter
 
         // Calculate BPM, HRV and SpO2
         Log.Info("Calculating BPM, HRV, SpO2...");
-        double[] irInt64 = result.Samples.IR.Select(v => (double)v).ToArray();
         var ppg  = PpgProcessor.Process(
             result.Samples.Red.Select(v => (double)v).ToArray(),
-            irInt64,
+            result.Samples.IR.Select(v => (double)v).ToArray(),
             apneaStarts,
             apneaEnds);
         if (ppg.BpmRaw.Length > 0)
@@ -1173,8 +1166,7 @@ static class AirMaxConverter
         }
         foreach(string arg in args)
         {
-            string filename = arg;
-            filename = filename.Trim();
+            string filename = arg.Trim();
             if (!filename.EndsWith(".bin"))
             {
                 if (filename.EndsWith("\\") || filename.EndsWith("/"))
